@@ -30,3 +30,6 @@ public static class FreezeReleaseRules
     public static IEnumerable<string> ManualDeviceIds(IReadOnlyDictionary<string, FreezeRecord> frozen)
         => frozen.Where(kv => kv.Value.Source == FreezeSource.Manual).Select(kv => kv.Key);
 }
+
+/// <summary>Why a display is frozen.</summary>
+public enum FreezeSource { Manual, Battery, Measurement }

@@ -71,3 +71,6 @@ public static class UnfreezeReplayResolver
         return new ReplayChoice(engineId, null, source);
     }
 }
+
+/// <summary>Where a replay id came from.</summary>
+public enum ReplaySource { None, Playlist, Edit, Assignment }

@@ -177,3 +177,6 @@ public sealed record Look(
             saturation,
             shadowTint ?? Zero);
 }
+
+/// <summary>The family a look is listed under.</summary>
+public enum LookGroup { Neutral, Warm, Cool, Glitch }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using DORDEDOR.Auth;
 using DORDEDOR.Cache;

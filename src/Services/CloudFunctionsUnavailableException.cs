@@ -20,3 +20,6 @@ public sealed class CloudFunctionsUnavailableException : Exception
             : "Can't reach DORDEDOR right now. Check your internet connection and try again.", inner)
         => Kind = kind;
 }
+
+/// <summary>How a Cloud Functions call failed to get an answer.</summary>
+public enum CloudFunctionsFailureKind { Timeout, Network }

@@ -14,14 +14,14 @@ namespace DORDEDOR.Services;
 /// <summary>Client-side entitlement state (macOS EntitlementManager.swift).</summary>
 public sealed class EntitlementManager
 {
-    public static EntitlementManager Shared { get; } = new();
-
     private static readonly TimeSpan AutoRefreshInterval = TimeSpan.FromHours(24);
     private static readonly string CacheDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DORDEDOR");
     private static readonly string CachePath = Path.Combine(CacheDir, "entitlement.cache");
     private static readonly string MetaPath = Path.Combine(CacheDir, "entitlement.meta");
     private static readonly string ClockPath = Path.Combine(CacheDir, "entitlement.clock");
+
+    public static EntitlementManager Shared { get; } = new();
 
     // Raw Ed25519 public key, base64.
     private const string PublicKeyB64 =

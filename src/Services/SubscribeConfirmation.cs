@@ -53,3 +53,6 @@ public static class SubscribeConfirmation
             "Check again", "Close")
     };
 }
+
+/// <summary>Where the subscribe confirmation stands.</summary>
+public enum SubscribePhase { Confirming, Active, Delayed }

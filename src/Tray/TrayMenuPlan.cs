@@ -57,3 +57,9 @@ public static class TrayMenuPlan
     /// <summary>The checkmark rule for a Dock Position submenu item: only the current edge carries it.</summary>
     public static bool IsCurrent(DockEdge current, DockEdge candidate) => current == candidate;
 }
+
+/// <summary>What a tray menu row runs.</summary>
+public enum TrayMenuCommand { Upgrade, ShowDock, DockPosition, Settings, FreezeAll, UnfreezeAll, CheckForUpdates, About, Quit }
+
+/// <summary>The kinds of tray menu rows.</summary>
+public enum TrayMenuItemKind { WordmarkHeader, Separator, AccountRow, Command, Submenu, PerfBlock }

@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfColor = System.Windows.Media.Color;
 using DORDEDOR.Media;
 
 namespace DORDEDOR.Views;
@@ -246,3 +244,15 @@ public static class DockApplyProgress
             ? $"Downloading {(int)Math.Round(Math.Clamp(value, 0, 1) * 100)}%"
             : "Preparing";
 }
+
+/// <summary>Where the adjust flow stands.</summary>
+public enum DockAdjustPhase { Browsing, Naming, Rendering }
+
+/// <summary>The adjust chip whose slider is open.</summary>
+public enum DockAdjustChip { None, Speed, Strength }
+
+/// <summary>The keys the adjust flow reacts to.</summary>
+public enum DockAdjustKey { Enter, Escape }
+
+/// <summary>What a key does in the adjust flow.</summary>
+public enum DockAdjustKeyResult { Ignored, CancelAdjust, CommitSave, BackOutOfNaming }

@@ -48,3 +48,6 @@ public static class DockChromeLayout
     public static double DeepestStripInk(double capsuleGap, double capsuleHeight) =>
         DockStripLayout.HeightForWidth(264.0) + capsuleGap + capsuleHeight;
 }
+
+/// <summary>How the dock's chrome is laid out along its edge.</summary>
+public enum DockChromeArrangement { Horizontal, Vertical }

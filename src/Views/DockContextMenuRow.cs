@@ -1,6 +1,3 @@
-using DORDEDOR.Domain.Session;
-using DORDEDOR.Domain.Settings;
-
 namespace DORDEDOR.Views;
 
 /// <summary>

@@ -49,3 +49,9 @@ public static class DockPreviewActions
     /// </summary>
     private static bool ShowsBuyCapsule(DockPreviewActionInputs inputs) => inputs.Purchasable;
 }
+
+/// <summary>The round buttons of the preview action row.</summary>
+public enum DockPreviewCircle { Adjust, Favourite, Playlist, Displays }
+
+/// <summary>How the preview's primary button is painted.</summary>
+public enum DockPreviewPrimaryStyle { BrandGradient, FullGradient, PinkGhost }

@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using DORDEDOR.Engine;
 using DORDEDOR.Models;
-using DORDEDOR.Rendering;
 using DORDEDOR.Services;
 
 namespace DORDEDOR.Views;
@@ -212,7 +211,7 @@ public sealed class DockPreviewWindow : Window {
       Purchasable = loop.StripePriceId != null,
       BuyPriceLabel = null,
     });
-    _row.Render(plan, favourited: DockFavorites.Load().Contains(loop.Id), editable: false);
+    _row.Render(plan, isFavourite: DockFavorites.Load().Contains(loop.Id), adjustOpen: false);
     // The row is re-rendered from engine events, sometimes mid-apply --
     // restore the progress label each time so it isn't blanked.
     if ((string.Equals(_applyingLoopId, loop.Id, StringComparison.Ordinal)))
@@ -489,14 +488,13 @@ public sealed class DockPreviewWindow : Window {
       } else {
         // The panel closed mid-render: offer the retry through a notice.
         NoticeDialog.Show(
-          title: "This version didn't finish rendering.",
-          detail: $"\"{failed.Edit.Name}\"",
-          secondaryLabel: "Try again",
-          primaryLabel: "OK",
-          handler: retry => {
+          "This version didn't finish rendering.",
+          $"\"{failed.Edit.Name}\"",
+          "Try again",
+          "OK",
+          retry => {
             if (retry) EditRenderFailed?.Invoke(failed.Edit);
-          },
-          preferTopmostOwnerlessHost: false);
+          });
       }
     } catch (Exception e) {
       // Closed mid-render: the panel has no surface left to report on.

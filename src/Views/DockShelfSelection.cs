@@ -32,3 +32,9 @@ public readonly record struct DockShelfSelection(
     /// <summary>Which kind of cards the shelf shows.</summary>
     public DockShelfKind Kind => Id == DockShelfId.Playlists ? DockShelfKind.Playlists : DockShelfKind.Browse;
 }
+
+/// <summary>The dock's shelves.</summary>
+public enum DockShelfId { All, Free, Favorites, Downloaded, Imports, Adjusted, Playlists, Collection }
+
+/// <summary>Whether a shelf lists loops or playlists.</summary>
+public enum DockShelfKind { Browse, Playlists }

@@ -322,7 +322,7 @@ namespace DORDEDOR.Views
             foreach (var frame in frames)
             {
                 var visual = Realise(frame.Index);
-                visual.Apply(frame, isActive: _selectedIndex == frame.Index, _edge, CrossOrigin);
+                visual.Apply(frame, isSelected: _selectedIndex == frame.Index, _edge, CrossOrigin);
             }
 
             UpdateHeadCapsules(frames);

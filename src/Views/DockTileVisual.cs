@@ -530,3 +530,6 @@ public sealed class DockTileVisual : Grid
     private static Brush Resource(string key, Color fallback) =>
         Application.Current?.TryFindResource(key) as Brush ?? new SolidColorBrush(fallback);
 }
+
+/// <summary>A tile's badge in pick mode: hidden, an outlined circle, or picked.</summary>
+public enum DockTilePick { Unpicked, Pickable, Picked }

@@ -1,5 +1,3 @@
-using DORDEDOR.Core;
-
 namespace DORDEDOR.Views;
 
 /// <summary>
@@ -24,3 +22,6 @@ public static class DockUnlockRouter
         return DockUnlockRoute.Nothing;
     }
 }
+
+/// <summary>What an unlock opens.</summary>
+public enum DockUnlockRoute { SignInThenPaywall, Paywall, Nothing }

@@ -264,7 +264,7 @@ namespace DORDEDOR.Views
         {
             var rows = new StackPanel();
             rows.Children.Add(MakeSwatchRow(new[] { Look.Original }));
-            var groupOrder = new[] { LookGroup.Warm, LookGroup.Cool, LookGroup.Bold, LookGroup.Muted };
+            var groupOrder = new[] { LookGroup.Warm, LookGroup.Cool, LookGroup.Glitch, LookGroup.Neutral };
             foreach (var group in groupOrder)
             {
                 // Groups with no looks are skipped so no header is shown over an empty row.

@@ -61,6 +61,9 @@ public partial class NoticeDialog : Window
         Present(dialog);
     }
 
+    /// <summary>A notice with only a dismiss button.</summary>
+    public static void Show(string title, string detail) => Show(title, detail, "", "OK");
+
     private static void Present(NoticeDialog dialog)
     {
         dialog.Show();

@@ -57,4 +57,7 @@ namespace DORDEDOR.Views
 
         private delegate bool EnumWindowsProc(nint hwnd, nint lParam);
     }
+
+    /// <summary>What a dock toggle does.</summary>
+    public enum DockToggleAction { Show, Hide, Raise }
 }
