@@ -1,0 +1,16 @@
+using System.Runtime.CompilerServices;
+
+namespace DORDEDOR.Tests;
+
+/// <summary>Points the app's data folders at a temporary folder before any class under test is touched.</summary>
+internal static class TestEnvironment
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "dordedor-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "roaming"));
+    }
+}
