@@ -100,7 +100,7 @@ public sealed class DockAdjustModel
         var clamped = Math.Round(Math.Clamp(speed, MinimumSpeed, MaximumSpeed), 2);
         // The value is rounded before snapping, so 0.97 to 1.03 all become exactly 1.0. The exact
         // compare then keeps a no-op drag from reporting a change.
-        if (clamped != 1.0 && Math.Abs(clamped - 1.0) <= SpeedSnapWindow) clamped = 1.0;
+        if (clamped != 1.0 && Math.Abs(clamped - 1.0) <= SpeedSnapWindow + 1e-9) clamped = 1.0;
         if (clamped == Speed) return false;
         Speed = clamped;
         return true;

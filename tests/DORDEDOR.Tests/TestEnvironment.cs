@@ -10,7 +10,9 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Initialize()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "roaming"));
+        // GetFolderPath answers "" for a folder that doesn't exist, and the app would then write
+        // relative to the working directory, so both folders are made here.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "local")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "roaming")).FullName);
     }
 }
