@@ -69,8 +69,8 @@ namespace DORDEDOR.Models
                 // The token is requested before the query is built, so a token failure skips the
                 // request and falls into the catch below.
                 var token = await AuthManager.Shared.GetIdTokenAsync();
-                const string endpoint =
-                    "https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents:runQuery";
+                var endpoint = DORDEDOR.Services.BackendUrl.Resolve(
+                    "https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents:runQuery");
                 var body = new
                 {
                     structuredQuery = new

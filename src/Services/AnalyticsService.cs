@@ -9,7 +9,7 @@ namespace DORDEDOR.Services
     {
         private const string FirebaseAppId = "FIREBASE_APP_ID_PLACEHOLDER";
         private const string ApiSecret = "API_SECRET_PLACEHOLDER";
-        private const string Endpoint = "https://www.google-analytics.com/mp/collect";
+        private static readonly string Endpoint = BackendUrl.Resolve("https://www.google-analytics.com/mp/collect");
 
         private static readonly HttpClient Http = new();
 

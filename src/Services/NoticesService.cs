@@ -49,7 +49,7 @@ namespace DORDEDOR.Services;
 /// </summary>
 public static class NoticesService
 {
-    private const string NoticesUrl = "https://notices.example/dordedor/notices.json";
+    private static readonly string NoticesUrl = BackendUrl.Resolve("https://notices.example/dordedor/notices.json");
     // Preference keys are single-flag writes (set "1").
     // Presence of the key == "already shown on this device for this id".
     private static string SeenKey(string id) => "notice.seen." + id;

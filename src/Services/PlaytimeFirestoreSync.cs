@@ -11,7 +11,7 @@ namespace DORDEDOR.Services;
 public static class PlaytimeFirestoreSync
 {
     private static readonly HttpClient Http = new();
-    private const string DocsBase = "https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents";
+    private static readonly string DocsBase = BackendUrl.Resolve("https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents");
     private const string DocPath = "projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/users/";
     private const string PruneDateKey = "playtime_last_pruned_local_date";
 

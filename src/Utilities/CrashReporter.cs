@@ -22,7 +22,7 @@ internal static class CrashReporter
     static readonly string CrashDir = Path.Combine(BaseDir, "crashes");
     static readonly string BreadcrumbPath = Path.Combine(BaseDir, "breadcrumb.json");
     static readonly string DedupPath = Path.Combine(BaseDir, "crash-uploads.json");
-    const string SubmitUrl = "https://functions.example/submitCrash";
+    static readonly string SubmitUrl = BackendUrl.Resolve("https://functions.example/submitCrash");
     const int MaxPendingReports = 10;
     const int MaxUploadsPerLaunch = 3;
     const int MaxCallStackBytes = 16 * 1024;

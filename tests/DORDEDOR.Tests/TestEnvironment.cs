@@ -10,7 +10,8 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Initialize()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "roaming"));
+        // Created now: the folder lookups answer "" for a folder that does not exist (Windows' always do).
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "local")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "roaming")).FullName);
     }
 }
