@@ -97,7 +97,7 @@ public sealed class RecorderPresenceMonitor
                     _loopsSeen.Add(loopId);
             _displays = _engine.PlayingDisplayCount;
         }
-        _engine.SetSystemPaused(true);
+        _engine.SetSystemPause(true);
         AnalyticsService.NotePlaytimePause("recorder", true);
     }
 
@@ -129,7 +129,7 @@ public sealed class RecorderPresenceMonitor
             };
             _process = null;
         }
-        _engine.SetSystemPaused(false);
+        _engine.SetSystemPause(false);
         AnalyticsService.NotePlaytimePause("recorder", false);
         AnalyticsService.RecorderPresent(session);
     }
