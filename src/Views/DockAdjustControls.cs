@@ -274,7 +274,9 @@ namespace DORDEDOR.Views
             // During Rendering the label and field give way to the progress text and bar, which
             // share the same bar.
             Show(!browsing && !rendering, _nameLabel, _nameField);
-            Show(rendering, _progressText, _progressBar);
+            // After a failed save, naming shows the reason on the progress line, moved under the field.
+            Show(rendering || model.ErrorMessage is not null, _progressText);
+            Show(rendering, _progressBar);
 
             _strip.SelectedIndex = model.SelectedIndex;
             _speedChipLabel.Text = model.SpeedChipLabel;
@@ -291,7 +293,7 @@ namespace DORDEDOR.Views
                 : Resource<Brush>("BvcMuted2Brush") ?? Brushes.Gray;
 
             RefreshSlider(model);
-            _progressText.Text = model.ProgressText;
+            _progressText.Text = model.ErrorMessage ?? model.ProgressText;
             // A null progress shows an indeterminate bar. Value then falls back to 0, the bar's
             // Minimum.
             _progressBar.IsIndeterminate = model.Progress is null;
@@ -428,7 +430,7 @@ namespace DORDEDOR.Views
             // width from the left inset to CANCEL.
             _progressText.Width = Math.Max(0, fieldRight - 21);
             Canvas.SetLeft(_progressText, 21);
-            Canvas.SetTop(_progressText, 14);
+            Canvas.SetTop(_progressText, model.Phase == DockAdjustPhase.Rendering ? 14 : 42);
             _progressBar.Width = _progressText.Width;
             Canvas.SetLeft(_progressBar, 21);
             Canvas.SetTop(_progressBar, 38);
