@@ -51,3 +51,6 @@ public static class DockChromeLayout
 
 /// <summary>How the dock's chrome is laid out along its edge.</summary>
 public enum DockChromeArrangement { Horizontal, Vertical }
+
+/// <summary>A round control in the dock's chrome. <see cref="DockChromeLayout.ControlOrder"/> lists none.</summary>
+public enum DockChromeControl { }
