@@ -95,6 +95,8 @@ public sealed class DockPerfPanel : StackPanel
         // Cancels and disposes any loop still running, so a second StartSampling call never leaves
         // two loops writing the same tiles.
         StopSampling();
+        _measurement.PhaseChanged += ShowMeasurement;
+        ShowMeasurement();
         _cts = new CancellationTokenSource();
         // fire-and-forget: the loop exits when _cts is cancelled by StopSampling().
         _ = SampleLoopAsync(_cts.Token);
@@ -105,7 +107,19 @@ public sealed class DockPerfPanel : StackPanel
         _cts?.Cancel();
         _cts?.Dispose();
         _cts = null;
+        _measurement.PhaseChanged -= ShowMeasurement;
+        // A closing panel leaves no stale result or "measuring" caption for the next open.
+        _measurement.Reset();
     }
+
+    private void ShowMeasurement() => _measureLabel.Text = _measurement.Current switch
+    {
+        FullCostMeasurement.Phase.MeasuringPlayback => "Measuring playback…",
+        FullCostMeasurement.Phase.MeasuringFrozen => "Measuring with playback frozen…",
+        FullCostMeasurement.Phase.Result => PerfMath.FormatFullCost(_measurement.ResultCpu, _measurement.ResultGpu),
+        FullCostMeasurement.Phase.NothingPlaying => "Nothing is playing",
+        _ => "Measure Full Cost…",
+    };
 
     private async Task SampleLoopAsync(CancellationToken ct)
     {
