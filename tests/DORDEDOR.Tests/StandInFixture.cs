@@ -1,3 +1,4 @@
+using DORDEDOR.Auth;
 using DORDEDOR.StandIn;
 using Microsoft.AspNetCore.Builder;
 
@@ -19,6 +20,14 @@ public sealed class StandInFixture : IAsyncLifetime
         _app = await StandInBackend.StartAsync("http://127.0.0.1:0");
         Url = _app.Urls.Single();
         Environment.SetEnvironmentVariable("DORDEDOR_BACKEND", Url);
+    }
+
+    /// <summary>Signs the app's shared account manager in to a new stand-in account, unless it is signed in
+    /// (the cloud functions and the crash upload take their token from it).</summary>
+    public static async Task SignInSharedAsync()
+    {
+        if (!AuthManager.Shared.IsSignedIn)
+            await AuthManager.Shared.SignUpAsync($"{Guid.NewGuid():N}@example.test", "secret1");
     }
 
     public async Task DisposeAsync()

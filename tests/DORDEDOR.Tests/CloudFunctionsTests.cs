@@ -1,0 +1,57 @@
+using DORDEDOR.Auth;
+using DORDEDOR.Services;
+
+namespace DORDEDOR.Tests;
+
+[Collection("StandIn")]
+public class CloudFunctionsTests(StandInFixture standIn)
+{
+    [Fact]
+    public async Task The_entitlement_is_refused_as_a_403()
+    {
+        await StandInFixture.SignInSharedAsync();
+        var error = await Assert.ThrowsAsync<CloudFunctionsHttpException>(CloudFunctions.GetEntitlementAsync);
+        Assert.Equal(403, error.StatusCode);
+        Assert.True(error.IsEntitlementRefusal);
+    }
+
+    [Fact]
+    public async Task A_download_token_is_the_file_of_a_free_loop_and_refused_for_a_paid_one()
+    {
+        await StandInFixture.SignInSharedAsync();
+        var url = await CloudFunctions.DownloadTokenAsync("standin-free-dawn", "1080");
+        Assert.Equal(standIn.Url.TrimEnd('/') + "/media/sample.mp4", url.AbsoluteUri);
+
+        var error = await Assert.ThrowsAsync<CloudFunctionsHttpException>(() => CloudFunctions.DownloadTokenAsync("standin-paid-aurora", "1080"));
+        Assert.Equal(403, error.StatusCode);
+    }
+
+    [Fact]
+    public async Task An_edit_saved_is_listed_with_its_recipe_and_gone_once_deleted()
+    {
+        await StandInFixture.SignInSharedAsync();
+        var id = await CloudFunctions.SaveLoopEditAsync("standin-free-drift", 0.5, "ember", 0.8, "Slow Ember");
+
+        var saved = Assert.Single(await CloudFunctions.ListLoopEditsAsync(), e => e.Id == id);
+        Assert.Equal(("standin-free-drift", 0.5, "Slow Ember", "ember", 0.8), (saved.SourceLoopId, saved.Speed, saved.Name, saved.LookId, saved.Strength));
+        Assert.True(saved.CreatedAtMillis > 0);
+
+        await CloudFunctions.DeleteLoopEditAsync(id);
+        Assert.DoesNotContain(await CloudFunctions.ListLoopEditsAsync(), e => e.Id == id);
+    }
+
+    [Fact]
+    public async Task Feedback_is_accepted()
+    {
+        await StandInFixture.SignInSharedAsync();
+        await CloudFunctions.SendFeedbackAsync("The stand-in works.");
+    }
+
+    [Fact]
+    public async Task Signed_out_a_call_goes_without_a_token_and_is_answered_401()
+    {
+        AuthManager.Shared.SignOut();
+        var error = await Assert.ThrowsAsync<CloudFunctionsHttpException>(CloudFunctions.ListLoopEditsAsync);
+        Assert.Equal((401, "A valid ID token is required."), (error.StatusCode, error.ServerMessage));
+    }
+}
