@@ -381,8 +381,8 @@ public partial class App : System.Windows.Application
         // Wrapped — display enumeration failing must not skip everything below it.
         try
         {
-            var (resolutions, resolutionGroups, loopDisplayCount) = DORDEDOR.Engine.DisplayInfo.ProfileForAnalytics();
-            AnalyticsService.DisplayProfile(resolutions, resolutionGroups, loopDisplayCount);
+            var (resolutions, displayCount, primaryRefreshHz) = DORDEDOR.Engine.DisplayInfo.ProfileForAnalytics();
+            AnalyticsService.DisplayProfile(resolutions, displayCount, primaryRefreshHz);
         }
         catch { }
         // Ships a pending crash report from the previous session — not awaited.
@@ -523,8 +523,8 @@ public partial class App : System.Windows.Application
             // The card is updated outside the try block, so it always leaves the Confirming phase,
             // even when the poll throws.
             card?.Show(AuthManager.Shared.IsSubscribed
-                ? SubscribePhase.Confirmed
-                : SubscribePhase.StillPending);
+                ? SubscribePhase.Active
+                : SubscribePhase.Delayed);
         }
     }
 
@@ -824,7 +824,7 @@ public partial class App : System.Windows.Application
             AuthManager.Shared.IsSignedIn,
             DORDEDOR.Services.EntitlementManager.Shared.IsPayingSubscriber))
         {
-            case DockUnlockRoute.PaywallForSubscriber:
+            case DockUnlockRoute.Paywall:
                 DockModalWindow.ShowPaywall(source);
                 break;
             case DockUnlockRoute.SignInThenPaywall:
@@ -952,7 +952,7 @@ public partial class App : System.Windows.Application
         if (PlaylistEngine.Shared.IsActive)
         {
             // The playlist path reports the stop and returns without the per-display sweep.
-            PlaylistEngine.Shared.Deactivate(resumeLastLoop: true);
+            PlaylistEngine.Shared.Deactivate(stopPlayback: true);
             EntitlementPlaybackStopped?.Invoke();
             return;
         }
