@@ -333,6 +333,7 @@ public partial class App : System.Windows.Application
         // Two handlers sit on the same event: the playback sweep runs on the dispatcher, and the
         // trial evaluation runs on whatever thread raised the event.
         DORDEDOR.Services.EntitlementManager.Shared.StateChanged += DORDEDOR.Services.TrialLifecycle.Evaluate;
+        DORDEDOR.Services.EntitlementManager.Shared.StateChanged += EvaluateUpsells;
         // Start is called only after both handlers are attached, so the first state notification
         // is not missed.
         DORDEDOR.Services.EntitlementManager.Shared.Start();
@@ -526,6 +527,27 @@ public partial class App : System.Windows.Application
                 ? SubscribePhase.Active
                 : SubscribePhase.Delayed);
         }
+    }
+
+    /// <summary>Set once the launch's nudge and reminder have been evaluated.</summary>
+    private bool _launchUpsellsEvaluated;
+
+    /// <summary>
+    /// The upsells run after an entitlement refresh that completed while signed in: the sign-in
+    /// pitch after each one, the nudge and the reminder once per launch.
+    /// </summary>
+    private void EvaluateUpsells()
+    {
+        var entitlement = EntitlementManager.Shared;
+        if (AuthManager.Shared.Uid is not string uid || entitlement.LastRefreshDate is null) return;
+        bool statusConfirmed = entitlement.LastRefreshError is null;
+        SignInSubscribePitch.EvaluateAfterSignIn(uid, statusConfirmed, entitlement.HasFullAccess);
+        // An unconfirmed status would read a subscriber as unsubscribed, so the launch's
+        // evaluation waits for a confirmed one.
+        if (!statusConfirmed || _launchUpsellsEvaluated) return;
+        _launchUpsellsEvaluated = true;
+        SubscriptionNudge.EvaluateOnLaunch(uid, entitlement.HasActiveSubscription, entitlement.HasFullAccess);
+        SubscriptionReminder.EvaluateOnLaunch(uid, statusConfirmed, entitlement.HasFullAccess);
     }
 
     /// <summary>
@@ -752,6 +774,12 @@ public partial class App : System.Windows.Application
         {
             // Back to the edit card this preview was opened from.
             ShowDockWindow();
+            OpenEditCard(edit);
+        };
+        _previewWindow.EditSaved += delegate (LoopEdit edit)
+        {
+            // The new edit joins the Adjusted shelf and its card opens in place of the preview.
+            _dockWindow?.Refresh();
             OpenEditCard(edit);
         };
         _previewWindow.PlaylistBuilderRequested += delegate (Loop loop)
