@@ -4,12 +4,6 @@ using DORDEDOR.Auth;
 namespace DORDEDOR.Views;
 
 /// <summary>
-/// Which screen edge the dock is anchored to (menu → Dock Edge). Only the window
-/// bounds and inset change between edges.
-/// </summary>
-public enum DockEdge { Left, Right, Top, Bottom }
-
-/// <summary>
 /// Dock placement: the chosen edge is stored as a single <see cref="Preferences"/>
 /// value, and the window and content bounds are computed from the work area.
 /// </summary>

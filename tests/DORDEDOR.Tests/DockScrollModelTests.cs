@@ -81,3 +81,22 @@ public class DockScrollModelTests
         Assert.Equal(1000, model.Offset);
     }
 }
+
+public class DockScrollAffordancesTests
+{
+    [Theory]
+    [InlineData(-1, 0.4, 500, false)]
+    [InlineData(-1, 1, 500, true)]
+    [InlineData(1, 499.6, 500, false)]
+    [InlineData(1, 499, 500, true)]
+    [InlineData(0, 200, 500, false)]
+    public void A_chevron_acts_only_while_the_strip_can_move_its_way(int direction, double offset, double max, bool expected)
+        => Assert.Equal(expected, DockScrollAffordances.CanScroll(direction, offset, max));
+
+    [Fact]
+    public void A_page_is_three_slots_along_the_strip_in_the_asked_direction()
+    {
+        Assert.Equal(3 * DockStripLayout.SlotPitch(false), DockScrollAffordances.PageDistance(1, false));
+        Assert.Equal(-3 * DockStripLayout.SlotPitch(true), DockScrollAffordances.PageDistance(-1, true));
+    }
+}
