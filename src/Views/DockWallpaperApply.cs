@@ -57,6 +57,8 @@ public static class DockWallpaperApply
             return DockApplyResult.Failed(playError);
         }
 
+        // The displays now play the decrypted temp; the engine hands it back when they change or stop.
+        App.Engine.SetDecryptedPath(decrypted);
         // The path and lastLoopId are written only after a successful play, so a failed apply
         // leaves the stored wallpaper as it was.
         CacheManager.Shared.WriteCurrentLoopPath(decrypted);
@@ -221,6 +223,7 @@ public static class DockWallpaperApply
         PlaylistEngine.Shared.StopForManualOverride();
         App.Engine.ClearFreezesForUserPlay(null);
         App.Engine.PlayAll(decrypted, engineId);
+        App.Engine.SetDecryptedPath(decrypted);
         CacheManager.Shared.WriteCurrentLoopPath(decrypted);
         Preferences.Remove("customWallpaperVideoId");
         Preferences.Remove("customWallpaperName");
