@@ -18,4 +18,16 @@ public class AccountStatusTests
         // Only the trial carries its end date.
         Assert.Equal(expected == Kind.Trial ? ends : null, status.TrialEndsAt);
     }
+
+    // The tray's account row and the Settings status line word the same status; signed out shows neither.
+    [Theory]
+    [InlineData(Kind.SignedOut, null, null)]
+    [InlineData(Kind.FullAccess, "Account: Full Access", "Status: Full Access")]
+    [InlineData(Kind.Trial, "Account: Free Trial", "Status: Free Trial")]
+    public void The_tray_row_and_the_settings_line_name_the_status(Kind kind, string? trayRow, string? settingsLine)
+    {
+        var status = new AccountStatus.Status(kind, null);
+        Assert.Equal(trayRow, AccountStatus.TrayLine(status));
+        Assert.Equal(settingsLine, AccountStatus.SettingsLine(status));
+    }
 }
