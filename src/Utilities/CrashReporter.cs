@@ -304,11 +304,13 @@ internal static class CrashReporter
     {
         var sb = new StringBuilder();
         var used = 0;
+        // One buffer for the whole loop: a stackalloc inside it would grow the stack per char.
+        Span<char> buf = stackalloc char[1];
         foreach (var c in s)
         {
             // Counts bytes per char. A surrogate pair is split into two lone halves, and each is
             // counted alone.
-            Span<char> buf = stackalloc char[1] { c };
+            buf[0] = c;
             var n = Encoding.UTF8.GetByteCount(buf);
             if (used + n > maxBytes) break;
             sb.Append(c);
