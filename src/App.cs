@@ -273,6 +273,15 @@ public partial class App : System.Windows.Application
         // A monitor plugged in or unplugged mid-session: re-run the
         // resolution-upgrade check against the new display set.
         Engine.DisplaysChanged += () => ResolutionUpgrade.CheckAsync();
+        // Restore and unfreeze replay skip loops the current entitlement doesn't allow. Set before
+        // any restore or play, so no replay (a resumed playlist's included) runs without it.
+        Engine.ShouldSkipPaidLoop = loopId =>
+        {
+            if (LoopEditLibrary.IsEngineEditId(loopId))
+                return !EntitlementManager.Shared.HasActiveSubscription;
+            var gateLoop = LoopCatalog.Shared.GateLoopById(loopId);
+            return gateLoop is { } && !EntitlementManager.Shared.IsPlaybackAllowed(gateLoop);
+        };
 
         // Newly-published catalog entries get the same check.
         LoopCatalog.Shared.Changed += () => Dispatcher.BeginInvoke((Func<Task>)ResolutionUpgrade.CheckAsync);
@@ -827,6 +836,8 @@ public partial class App : System.Windows.Application
             _playlistBuilder.Dismissed += delegate { dock.SetPickMode(null); };
             _playlistBuilder.Saved += delegate (Playlist playlist)
             {
+                // An edit of the running playlist takes its new frequency now.
+                if (PlaylistEngine.Shared.ActivePlaylistId == playlist.Id) PlaylistEngine.Shared.RefreshTimer();
                 PlaylistWindowInstance().Open(playlist);
             };
         }
@@ -1111,15 +1122,6 @@ public partial class App : System.Windows.Application
                 return;
             }
         }
-
-        // Restore skips loops the current entitlement doesn't allow.
-        Engine.ShouldSkipPaidLoop = loopId =>
-        {
-            if (LoopEditLibrary.IsEngineEditId(loopId))
-                return !EntitlementManager.Shared.HasActiveSubscription;
-            var gateLoop = LoopCatalog.Shared.GateLoopById(loopId);
-            return gateLoop is { } && !EntitlementManager.Shared.IsPlaybackAllowed(gateLoop);
-        };
 
         string? loopId = Preferences.Get("lastLoopId");
 

@@ -168,7 +168,7 @@ public sealed class WallpaperEngine
 
     // ── Stop ─────────────────────────────────────────────
 
-    /// <summary>Stops every display. The persisted manual freezes and their stills are kept for the next launch.</summary>
+    /// <summary>Stops every display. The persisted manual freezes and their stills are kept for the next launch (until a play).</summary>
     public void Stop()
     {
         _playlistItemId = null;
@@ -279,6 +279,9 @@ public sealed class WallpaperEngine
     private void Apply(IReadOnlyList<DisplayDescriptor> displays, string filePath, string? loopId, bool restart)
     {
         if (WallpaperWindow.ResolveVerifiedMpv() is null) return;
+        // Stop() leaves the saved manual freezes for the next launch; a play after it means the
+        // session goes on, so the saved set follows this session's freezes again.
+        PersistManualFreezes();
         var shown = new WindowState(loopId ?? "", filePath);
         var live = displays.Where(d => !_frozen.ContainsKey(d.DeviceId)).Select(d => d.DeviceId).ToList();
         var current = restart
@@ -347,7 +350,8 @@ public sealed class WallpaperEngine
 
     private async Task UnfreezeAsync(IReadOnlyList<string> deviceIds, string trigger)
     {
-        foreach (var deviceId in Release(deviceIds, trigger)) await ReplayAsync(deviceId);
+        var frozenOn = _frozen.ToDictionary(kv => kv.Key, kv => kv.Value.LoopId, StringComparer.OrdinalIgnoreCase);
+        foreach (var deviceId in Release(deviceIds, trigger)) await ReplayAsync(deviceId, frozenOn[deviceId]);
         FreezeStateChanged?.Invoke();
         PlaybackStateChanged?.Invoke();
     }
@@ -369,8 +373,11 @@ public sealed class WallpaperEngine
         return released;
     }
 
-    /// <summary>Starts an unfrozen display again with what the resolver picks, unless the licence check refuses it.</summary>
-    private async Task ReplayAsync(string deviceId)
+    /// <summary>
+    /// Starts an unfrozen display again with what the resolver picks, unless the licence check refuses it.
+    /// Content that landed while it was frozen (a playlist's next item) is reported as started now.
+    /// </summary>
+    private async Task ReplayAsync(string deviceId, string frozenLoopId)
     {
         try
         {
@@ -396,6 +403,7 @@ public sealed class WallpaperEngine
                 SetDecryptedPathForDisplay(deviceId, path);
             }
             Show(deviceId, DisplayInfo.Enumerate());
+            if (shown.LoopId != frozenLoopId) LoopStartedOnDisplay?.Invoke(deviceId, shown.LoopId);
         }
         catch (Exception ex)
         {
