@@ -310,6 +310,7 @@ public partial class App : System.Windows.Application
                 Preferences.Remove("lastLoopId");
                 Preferences.Remove("customWallpaperVideoId");
                 Preferences.Remove("customWallpaperName");
+                DisplayAssignments.Shared.ClearAll();
                 CacheManager.Shared.ClearUser();
                 LoopEditLibrary.Shared.ClearUser();
                 // A visible library returns to the sign-in card.
