@@ -340,11 +340,11 @@ public partial class App : System.Windows.Application
         {
             Dispatcher.Invoke(EvaluateEntitlementForPlayback);
         };
-        // Two handlers sit on the same event: the playback sweep runs on the dispatcher, and the
-        // trial evaluation runs on whatever thread raised the event.
+        // Three handlers sit on the same event: the playback sweep runs on the dispatcher, and the
+        // trial evaluation and the upsells run on whatever thread raised the event.
         DORDEDOR.Services.EntitlementManager.Shared.StateChanged += DORDEDOR.Services.TrialLifecycle.Evaluate;
         DORDEDOR.Services.EntitlementManager.Shared.StateChanged += EvaluateUpsells;
-        // Start is called only after both handlers are attached, so the first state notification
+        // Start is called only after the handlers are attached, so the first state notification
         // is not missed.
         DORDEDOR.Services.EntitlementManager.Shared.Start();
         EntitlementPlaybackStopped += OnEntitlementPlaybackStopped;
@@ -556,7 +556,7 @@ public partial class App : System.Windows.Application
         // evaluation waits for a confirmed one.
         if (!statusConfirmed || _launchUpsellsEvaluated) return;
         _launchUpsellsEvaluated = true;
-        SubscriptionNudge.EvaluateOnLaunch(uid, entitlement.HasActiveSubscription, entitlement.HasFullAccess);
+        SubscriptionNudge.EvaluateOnLaunch(uid, entitlement.IsPayingSubscriber, entitlement.HasFullAccess);
         SubscriptionReminder.EvaluateOnLaunch(uid, statusConfirmed, entitlement.HasFullAccess);
     }
 

@@ -26,7 +26,7 @@ public static class SignInSubscribePitch
     /// </summary>
     private static int _pendingSignIn;
 
-    /// <summary>Wired by MainWindow to open its Subscribe modal.</summary>
+    /// <summary>Wired by App to open its Subscribe modal.</summary>
     public static Action? OpenSubscribeModal { get; set; }
 
     /// <summary>Arms the pitch for the next confirmed sign-in.</summary>

@@ -32,7 +32,7 @@ public static class SubscriptionNudge
             : null;
     }
 
-    /// <summary>Wired by MainWindow to open its subscribe page modal.</summary>
+    /// <summary>Wired by App to open its subscribe modal.</summary>
     public static Action? OpenFullLibrary { get; set; }
 
     /// <summary>Test surface: shouldShow(firstSeenUtc, nowUtc, hasFullAccess, alreadySeen).</summary>

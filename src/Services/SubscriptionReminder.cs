@@ -41,7 +41,7 @@ public static class SubscriptionReminder
     private static string LastShownKey(string uid) => "dordedor.reminderLastShown." + uid;
     private static string CountKey(string uid) => "dordedor.reminderCount." + uid;
 
-    /// <summary>Wired by MainWindow to open its subscribe page modal.</summary>
+    /// <summary>Wired by App to open its subscribe modal.</summary>
     public static Action? OpenFullLibrary { get; set; }
 
     /// <summary>Exposed for tests.</summary>

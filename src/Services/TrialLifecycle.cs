@@ -30,7 +30,7 @@ public static class TrialLifecycle
     /// <summary>The <see cref="EntitlementManager.ContentKey"/> announced last.</summary>
     private static string AcknowledgedKey(string uid) => "dordedor.trialEndedDeclined." + uid;
 
-    /// <summary>Wired by MainWindow to open its subscribe page modal.</summary>
+    /// <summary>Wired by App to open its subscribe modal.</summary>
     public static Action? OpenSubscribeModal { get; set; }
 
     public readonly record struct State(
