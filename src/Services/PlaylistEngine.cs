@@ -486,6 +486,7 @@ namespace DORDEDOR.Services
                             // Passes the loop id as itemId; user videos below pass an empty id,
                             // and edits pass the id from EngineIdFor.
                             await App.Engine.PlayAllTransientDippedAsync(path, itemId: item.Id);
+                            App.Engine.SetDecryptedPath(path);
                             CacheManager.Shared.WriteCurrentLoopPath(path);
                             return true;
                         }
@@ -497,6 +498,7 @@ namespace DORDEDOR.Services
                                 return false;
                             }
                             await App.Engine.PlayAllTransientDippedAsync(video.FilePath, itemId: "");
+                            App.Engine.SetDecryptedPath(null);
                             CacheManager.Shared.WriteCurrentLoopPath(video.FilePath);
                             return true;
                         }
@@ -513,6 +515,7 @@ namespace DORDEDOR.Services
                             }
                             var path = await LoopEditLibrary.Shared.DecryptForPlaybackAsync(edit.Id);
                             await App.Engine.PlayAllTransientDippedAsync(path, itemId: LoopEditLibrary.EngineIdFor(edit.Id));
+                            App.Engine.SetDecryptedPath(path);
                             CacheManager.Shared.WriteCurrentLoopPath(path);
                             return true;
                         }
