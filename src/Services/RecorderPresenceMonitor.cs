@@ -23,8 +23,6 @@ public sealed class RecorderPresenceMonitor
     private readonly WallpaperEngine _engine;
     private readonly DispatcherTimer _timer;
     // The running session: the recorder seen, when, and what the wallpaper showed meanwhile.
-    // Loop starts can arrive off the UI thread, so the session is read and written under the lock.
-    private readonly object _gate = new();
     private string? _process;
     private DateTimeOffset _startedAt;
     private readonly HashSet<string> _loopsSeen = new();
@@ -33,7 +31,7 @@ public sealed class RecorderPresenceMonitor
     public RecorderPresenceMonitor(WallpaperEngine engine)
     {
         _engine = engine;
-        // The poll and the engine calls it makes stay on the UI thread.
+        // The poll, the engine calls it makes and the engine's loop starts all stay on the UI thread.
         _timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(5) };
         _timer.Tick += (_, _) => Poll();
     }
@@ -87,48 +85,38 @@ public sealed class RecorderPresenceMonitor
 
     private void BeginSession(string recorder)
     {
-        lock (_gate)
-        {
-            _process = recorder;
-            _startedAt = DateTimeOffset.UtcNow;
-            _loopsSeen.Clear();
-            foreach (var display in DisplayInfo.Enumerate())
-                if (_engine.GetLoopIdForDisplay(display.DeviceId) is { } loopId)
-                    _loopsSeen.Add(loopId);
-            _displays = _engine.PlayingDisplayCount;
-        }
+        _process = recorder;
+        _startedAt = DateTimeOffset.UtcNow;
+        _loopsSeen.Clear();
+        foreach (var display in DisplayInfo.Enumerate())
+            if (_engine.GetLoopIdForDisplay(display.DeviceId) is { } loopId)
+                _loopsSeen.Add(loopId);
+        _displays = _engine.PlayingDisplayCount;
         _engine.SetSystemPause(true);
         AnalyticsService.NotePlaytimePause("recorder", true);
     }
 
     private void OnLoopStarted(string deviceId, string loopId)
     {
-        lock (_gate)
-        {
-            if (_process is null) return;
-            _loopsSeen.Add(loopId);
-            _displays = Math.Max(_displays, _engine.PlayingDisplayCount);
-        }
+        if (_process is null) return;
+        _loopsSeen.Add(loopId);
+        _displays = Math.Max(_displays, _engine.PlayingDisplayCount);
     }
 
     private void EndSession()
     {
-        RecorderSession session;
-        lock (_gate)
+        if (_process is null) return;
+        var session = new RecorderSession
         {
-            if (_process is null) return;
-            session = new RecorderSession
-            {
-                Process = _process,
-                DurationSeconds = (int)(DateTimeOffset.UtcNow - _startedAt).TotalSeconds,
-                Access = AnalyticsService.CurrentAccessTier(),
-                // Free only when everything shown was a free catalog loop.
-                IsFree = _loopsSeen.Count > 0 && _loopsSeen.All(id => LoopCatalog.Shared.LoopById(id)?.Free == true),
-                LoopsSeen = _loopsSeen.Count,
-                Displays = _displays,
-            };
-            _process = null;
-        }
+            Process = _process,
+            DurationSeconds = (int)(DateTimeOffset.UtcNow - _startedAt).TotalSeconds,
+            Access = AnalyticsService.CurrentAccessTier(),
+            // Free only when everything shown was a free catalog loop.
+            IsFree = _loopsSeen.Count > 0 && _loopsSeen.All(id => LoopCatalog.Shared.LoopById(id)?.Free == true),
+            LoopsSeen = _loopsSeen.Count,
+            Displays = _displays,
+        };
+        _process = null;
         _engine.SetSystemPause(false);
         AnalyticsService.NotePlaytimePause("recorder", false);
         AnalyticsService.RecorderPresent(session);

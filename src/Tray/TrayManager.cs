@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using DORDEDOR.Views;
 
 namespace DORDEDOR.Tray;
