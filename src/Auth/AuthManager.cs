@@ -35,7 +35,6 @@ public sealed class AuthManager
     private readonly SynchronizationContext? _context = SynchronizationContext.Current;
     private readonly SemaphoreSlim _tokenGate = new(1, 1);
     private readonly object _gate = new();
-    private readonly HashSet<string> _purchasedLoopIds = new();
     private string? _uid;
     private string? _refreshToken;
     private string? _idToken;
@@ -99,7 +98,6 @@ public sealed class AuthManager
         {
             _uid = _refreshToken = _idToken = null;
             IsSubscribed = TrialActive = false;
-            _purchasedLoopIds.Clear();
         }
         try { File.Delete(_sessionPath); }
         catch (Exception ex) { Console.Error.WriteLine($"[AuthManager] session delete failed: {ex.Message}"); }
@@ -185,11 +183,9 @@ public sealed class AuthManager
     /// <summary>Whether the account has bought the loop, asked of the server.</summary>
     public Task<bool> CheckPurchaseAsync(string loopId) => CloudFunctions.CheckPurchaseAsync(loopId);
 
-    /// <summary>Remembers a purchase locally until the next entitlement refresh carries it.</summary>
-    public void AddPurchasedLoop(string loopId)
-    {
-        lock (_gate) _purchasedLoopIds.Add(loopId);
-    }
+    /// <summary>Called once a purchase is confirmed and the entitlement refreshed. Keeps nothing:
+    /// access comes from the signed entitlement alone, never from an unsigned local record.</summary>
+    public void AddPurchasedLoop(string loopId) { }
 
     private async Task StartSessionAsync(string url, string email, string password, bool signUp)
     {

@@ -11,7 +11,7 @@ namespace DORDEDOR.StandIn;
 /// <summary>
 /// The stand-in backend: sign-up, sign-in and token refresh, the Firestore catalog query and user
 /// documents, the cloud functions, the notices and update feeds, analytics and media. Accounts, tokens,
-/// user documents, edits and received reports live in the memory of one instance. The licence server
+/// user documents and edits live in the memory of one instance. The licence server
 /// always refuses and billing always answers unpaid.
 /// </summary>
 public static class StandInBackend
@@ -19,7 +19,7 @@ public static class StandInBackend
     private const string Docs = "/v1/projects/{project}/databases/{database}/documents";
     private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
-    private sealed record Account(string Uid, string Email, string Password);
+    private sealed record Account(string Uid, string Password);
 
     /// <summary>Runs the stand-in from the command line; <c>--urls</c> picks its address.</summary>
     public static Task Main(string[] args) => Build(args).RunAsync();
@@ -46,7 +46,6 @@ public static class StandInBackend
         var refreshTokens = new ConcurrentDictionary<string, Account>();
         var users = new ConcurrentDictionary<string, JsonObject>();        // uid → Firestore fields
         var edits = new ConcurrentDictionary<string, List<JsonObject>>();  // uid → saved edit recipes
-        var received = new ConcurrentQueue<(string Uid, string Function, string Body)>();
 
         string? UserOf(HttpRequest request)
         {
@@ -68,38 +67,33 @@ public static class StandInBackend
             refreshTokens[refresh] = account;
             return Results.Json(new
             {
-                localId = account.Uid, email = account.Email, idToken = NewIdToken(account.Uid),
-                refreshToken = refresh, expiresIn = ((int)TokenLifetime.TotalSeconds).ToString(), registered = true,
+                localId = account.Uid, idToken = NewIdToken(account.Uid), refreshToken = refresh,
+                expiresIn = ((int)TokenLifetime.TotalSeconds).ToString(),
             });
         }
 
         // ── Firebase Auth REST (identitytoolkit, securetoken) ──
         app.MapPost("/v1/accounts:signUp", async (HttpRequest request) =>
         {
-            var (email, password, missing) = await CredentialsAsync(request);
-            if (missing is not null) return AuthError(missing);
-            var account = new Account(NewId(), email, password);
+            var (email, password) = await CredentialsAsync(request);
+            var account = new Account(NewId(), password);
             return accounts.TryAdd(email, account) ? Session(account) : AuthError("EMAIL_EXISTS");
         });
         app.MapPost("/v1/accounts:signInWithPassword", async (HttpRequest request) =>
         {
-            var (email, password, missing) = await CredentialsAsync(request);
-            if (missing is not null) return AuthError(missing);
+            var (email, password) = await CredentialsAsync(request);
             if (!accounts.TryGetValue(email, out var account)) return AuthError("EMAIL_NOT_FOUND");
             return account.Password == password ? Session(account) : AuthError("INVALID_PASSWORD");
         });
         app.MapPost("/v1/token", async (HttpRequest request) =>
         {
-            var refresh = request.HasFormContentType
-                ? (string?)(await request.ReadFormAsync())["refresh_token"]
-                : Str(await ReadJsonAsync(request), "refresh_token");
+            var refresh = (string?)(await request.ReadFormAsync())["refresh_token"];
             if (refresh is null || !refreshTokens.TryGetValue(refresh, out var account))
                 return AuthError("INVALID_REFRESH_TOKEN");
-            var idToken = NewIdToken(account.Uid);
             return Results.Json(new
             {
-                id_token = idToken, access_token = idToken, refresh_token = refresh, user_id = account.Uid,
-                expires_in = ((int)TokenLifetime.TotalSeconds).ToString(), token_type = "Bearer",
+                id_token = NewIdToken(account.Uid), refresh_token = refresh,
+                expires_in = ((int)TokenLifetime.TotalSeconds).ToString(),
             });
         });
 
@@ -108,7 +102,6 @@ public static class StandInBackend
         {
             if (UserOf(request) is null) return FirestoreError(401, "UNAUTHENTICATED");
             var root = $"projects/{project}/databases/{database}/documents/loops/";
-            var now = DateTimeOffset.UtcNow.ToString("O");
             var results = new JsonArray();
             // The app's query asks for active loops ordered by sortOrder; that is the query answered.
             foreach (var loop in loops.Where(l => l!["active"]?.GetValue<bool>() == true)
@@ -119,46 +112,34 @@ public static class StandInBackend
                     if (key != "id") fields[key] = ToValue(value!, BaseOf(request));
                 results.Add(new JsonObject
                 {
-                    ["document"] = new JsonObject
-                    {
-                        ["name"] = root + Str(loop, "id"), ["fields"] = fields, ["createTime"] = now, ["updateTime"] = now,
-                    },
-                    ["readTime"] = now,
+                    ["document"] = new JsonObject { ["name"] = root + Str(loop, "id"), ["fields"] = fields },
                 });
             }
             return Results.Json(results);
         });
-        app.MapGet(Docs + "/users/{uid}", (string project, string database, string uid, HttpRequest request) =>
+        app.MapGet(Docs + "/users/{uid}", (string uid, HttpRequest request) =>
         {
             if (UserOf(request) != uid) return FirestoreError(403, "PERMISSION_DENIED");
             if (!users.TryGetValue(uid, out var doc)) return FirestoreError(404, "NOT_FOUND");
-            var mask = request.Query["mask.fieldPaths"];
             JsonObject fields;
             lock (doc)
-                fields = mask.Count == 0 ? (JsonObject)doc.DeepClone()
-                    : new JsonObject(mask.Where(p => doc.ContainsKey(p!))
-                                         .Select(p => KeyValuePair.Create(p!, doc[p!]?.DeepClone())));
-            return Results.Json(new JsonObject { ["name"] = $"projects/{project}/databases/{database}/documents/users/{uid}", ["fields"] = fields });
+                fields = new JsonObject(request.Query["mask.fieldPaths"].Where(p => doc.ContainsKey(p!))
+                                                                       .Select(p => KeyValuePair.Create(p!, doc[p!]?.DeepClone())));
+            return Results.Json(new JsonObject { ["fields"] = fields });
         });
-        app.MapPatch(Docs + "/users/{uid}", async (string project, string database, string uid, HttpRequest request) =>
+        app.MapPatch(Docs + "/users/{uid}", async (string uid, HttpRequest request) =>
         {
             if (UserOf(request) != uid) return FirestoreError(403, "PERMISSION_DENIED");
             var fields = (await ReadJsonAsync(request))?["fields"] as JsonObject ?? new JsonObject();
             var doc = users.GetOrAdd(uid, _ => new JsonObject());
-            JsonObject copy;
-            lock (doc)
-            {
-                Update(doc, fields, request.Query["updateMask.fieldPaths"].Select(p => p!).ToList());
-                copy = (JsonObject)doc.DeepClone();
-            }
-            return Results.Json(new JsonObject { ["name"] = $"projects/{project}/databases/{database}/documents/users/{uid}", ["fields"] = copy });
+            lock (doc) Update(doc, fields, request.Query["updateMask.fieldPaths"].Select(p => p!).ToList());
+            return Results.Json(new { });
         });
         app.MapPost(Docs + ":commit", async (HttpRequest request) =>
         {
             var uid = UserOf(request);
             if (uid is null) return FirestoreError(401, "UNAUTHENTICATED");
             var writes = (await ReadJsonAsync(request))?["writes"] as JsonArray ?? new JsonArray();
-            var now = DateTimeOffset.UtcNow.ToString("O");
             foreach (var write in writes)
             {
                 var update = write?["update"];
@@ -171,13 +152,12 @@ public static class StandInBackend
                 {
                     if (update?["fields"] is JsonObject fields)
                         Update(doc, fields, (write!["updateMask"]?["fieldPaths"] as JsonArray)?.Select(p => (string)p!).ToList() ?? []);
-                    var transforms = (write?["updateTransforms"] ?? transform?["fieldTransforms"]) as JsonArray ?? [];
-                    foreach (var t in transforms)
+                    foreach (var t in transform?["fieldTransforms"] as JsonArray ?? [])
                         if (long.TryParse(Str(t?["increment"], "integerValue"), out var amount))
                             Increment(doc, Str(t, "fieldPath")!, amount);
                 }
             }
-            return Results.Json(new { writeResults = writes.Select(_ => new { updateTime = now }), commitTime = now });
+            return Results.Json(new { });
         });
 
         // ── Cloud functions ──
@@ -215,7 +195,6 @@ public static class StandInBackend
                     lock (mine) mine.RemoveAll(e => Str(e, "id") == Str(body, "id"));
                     return Results.Json(new { });
                 case "sendFeedback" or "recordLoopPlay" or "submitCrash":
-                    received.Enqueue((uid, name, body.ToJsonString()));
                     return Results.Json(new { });
                 default:
                     return Results.Json(new { error = $"No function {name}." }, statusCode: 404);
@@ -248,20 +227,17 @@ public static class StandInBackend
         catch (Exception) { return null; }
     }
 
-    private static async Task<(string Email, string Password, string? Missing)> CredentialsAsync(HttpRequest request)
+    private static async Task<(string Email, string Password)> CredentialsAsync(HttpRequest request)
     {
         var body = await ReadJsonAsync(request);
-        var email = (Str(body, "email") ?? "").Trim().ToLowerInvariant();
-        var password = Str(body, "password") ?? "";
-        return (email, password, email == "" ? "MISSING_EMAIL" : password == "" ? "MISSING_PASSWORD" : null);
+        return ((Str(body, "email") ?? "").Trim().ToLowerInvariant(), Str(body, "password") ?? "");
     }
 
     private static IResult AuthError(string message) =>
-        Results.Json(new { error = new { code = 400, message, errors = new[] { new { message, domain = "global", reason = "invalid" } } } },
-            statusCode: 400);
+        Results.Json(new { error = new { message } }, statusCode: 400);
 
     private static IResult FirestoreError(int code, string status) =>
-        Results.Json(new { error = new { code, message = status, status } }, statusCode: code);
+        Results.Json(new { error = new { status } }, statusCode: code);
 
     private static IResult Refused(string message) => Results.Json(new { error = message }, statusCode: 403);
 
@@ -278,16 +254,13 @@ public static class StandInBackend
         },
         JsonValue value when value.TryGetValue(out bool flag) => new JsonObject { ["booleanValue"] = flag },
         JsonValue value when value.TryGetValue(out long number) => new JsonObject { ["integerValue"] = number.ToString() },
-        JsonValue value when value.TryGetValue(out double real) => new JsonObject { ["doubleValue"] = real },
         _ => new JsonObject { ["stringValue"] = node.GetValue<string>().Replace("{base}", baseUrl) },
     };
 
-    /// <summary>Writes the masked fields (all of them, replacing the document, when there is no mask);
-    /// a masked field absent from <paramref name="fields"/> is deleted.</summary>
+    /// <summary>Writes the masked fields; a masked field absent from <paramref name="fields"/> is deleted.</summary>
     private static void Update(JsonObject doc, JsonObject fields, List<string> mask)
     {
-        if (mask.Count == 0) doc.Clear();
-        foreach (var path in mask.Count == 0 ? fields.Select(p => p.Key).ToList() : mask)
+        foreach (var path in mask)
         {
             if (fields[path] is { } value) doc[path] = value.DeepClone();
             else doc.Remove(path);
