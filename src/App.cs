@@ -706,7 +706,7 @@ public partial class App : System.Windows.Application
     {
         if (_dockWindow is not null) return _dockWindow;
 
-        _dockWindow = new DockWindow(Engine);
+        _dockWindow = new DockWindow();
         _dockWindow.LoopPicked += delegate (Loop loop)
         {
             _playlistWindow?.Dismiss();

@@ -13,7 +13,7 @@ namespace DORDEDOR.Views;
 /// button, an item its source lost marked missing, the one now playing ringed. Its chevrons
 /// scroll it.
 /// </summary>
-public sealed class DockPlaylistChipStrip : Canvas, IDockScrollTarget
+public sealed class DockPlaylistChipStrip : DockScrollStrip
 {
     private const double ViewportWidth = 768;
     private const double ChipWidth = 96;
@@ -22,44 +22,28 @@ public sealed class DockPlaylistChipStrip : Canvas, IDockScrollTarget
     private const double ChipRadius = 8;
     private const int PageChips = 4;
 
-    private readonly Canvas _content = new();
-    private readonly TranslateTransform _shift = new();
-    private readonly DockScrollModel _scroll = new();
     private readonly List<Border> _rings = new();
-    private readonly Action _run;
 
-    public DockPlaylistChipStrip()
-    {
-        Width = ViewportWidth;
-        Height = ChipHeight;
-        ClipToBounds = true;
-        Background = Brushes.Transparent;
-        _content.RenderTransform = _shift;
-        Children.Add(_content);
-        _run = DockScrollAffordance.Drive(_scroll, Apply);
-    }
+    public DockPlaylistChipStrip() : base(ViewportWidth, ChipHeight) { }
 
     /// <summary>A chip's remove button was clicked; the argument is its item's index.</summary>
     public event Action<int>? RemoveRequested;
 
-    /// <inheritdoc/>
-    public event Action? ScrollChanged;
-
     /// <summary>Builds one chip per entry, keeping the scroll position where it still fits.</summary>
     public void Bind(IReadOnlyList<DockPlaylistChip> chips)
     {
-        _content.Children.Clear();
+        Content.Children.Clear();
         _rings.Clear();
         for (var i = 0; i < chips.Count; i++)
         {
             var chip = Chip(chips[i], i);
             Canvas.SetLeft(chip, i * ChipPitch);
-            _content.Children.Add(chip);
+            Content.Children.Add(chip);
         }
         // A removal rebinds the same playlist, so the carousel stays where the user was; a glide
         // over the old chips stops.
-        _scroll.SetMaxOffset(Math.Max(0, chips.Count * ChipPitch - 10 - ViewportWidth));
-        _scroll.SetOffset(_scroll.Offset);
+        Scroll.SetMaxOffset(Math.Max(0, chips.Count * ChipPitch - 10 - ViewportWidth));
+        Scroll.SetOffset(Scroll.Offset);
         Apply();
     }
 
@@ -71,25 +55,7 @@ public sealed class DockPlaylistChipStrip : Canvas, IDockScrollTarget
     }
 
     /// <inheritdoc/>
-    public bool CanScroll(int direction) =>
-        DockScrollAffordances.CanScroll(direction, _scroll.Offset, _scroll.MaxOffset);
-
-    /// <inheritdoc/>
-    public void HoldScroll(int direction)
-    {
-        _scroll.BeginChevron(direction);
-        _run();
-    }
-
-    /// <inheritdoc/>
-    public void ReleaseScroll() => _scroll.EndChevron();
-
-    /// <inheritdoc/>
-    public void PageScroll(int direction)
-    {
-        _scroll.PageBy(Math.Sign(direction) * PageChips * ChipPitch);
-        _run();
-    }
+    protected override double PageDistance(int direction) => Math.Sign(direction) * PageChips * ChipPitch;
 
     private Border Chip(DockPlaylistChip chip, int index)
     {
@@ -180,12 +146,6 @@ public sealed class DockPlaylistChipStrip : Canvas, IDockScrollTarget
         {
             Console.Error.WriteLine($"[DockPlaylistChipStrip] chip art failed: {ex.Message}");
         }
-    }
-
-    private void Apply()
-    {
-        _shift.X = -_scroll.Offset;
-        ScrollChanged?.Invoke();
     }
 
     private static T? Resource<T>(string key) where T : class =>

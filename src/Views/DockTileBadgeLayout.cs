@@ -15,10 +15,10 @@ public readonly record struct DockLiveDotPlacement
 public static class DockTileBadgeLayout
 {
     /// <summary>The live dot's size on screen.</summary>
-    public const double LiveDotSize = 5;
+    private const double LiveDotSize = 5;
 
     /// <summary>The live dot's distance on screen from the tile's side.</summary>
-    public const double LiveDotInset = 6;
+    private const double LiveDotInset = 6;
 
     /// <summary>A locked tile never advertises FREE.</summary>
     public static bool ShowsFreeBadge(bool showFreeBadge, bool locked) => showFreeBadge && !locked;

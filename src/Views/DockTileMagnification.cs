@@ -4,13 +4,13 @@ namespace DORDEDOR.Views;
 public static class DockTileMagnification
 {
     /// <summary>A tile's width at rest.</summary>
-    public const double RestWidth = 230;
+    private const double RestWidth = 230;
 
     /// <summary>A tile's width under the pointer, and the selected tile's.</summary>
-    public const double MaxWidth = 264;
+    private const double MaxWidth = 264;
 
     /// <summary>The pointer distance where magnification ends: about one and a half slots.</summary>
-    public const double Reach = 400;
+    private const double Reach = 400;
 
     /// <summary>
     /// The width for a tile whose rest centre lies <paramref name="distance"/> from the pointer.

@@ -18,7 +18,6 @@ namespace DORDEDOR.Views;
 /// </summary>
 public sealed class DockWindow : Window
 {
-    private readonly WallpaperEngine _engine;
     private readonly DockTileStrip _strip = new();
     private readonly DockScrollAffordance _leading = new(DockScrollEnd.Leading);
     private readonly DockScrollAffordance _trailing = new(DockScrollEnd.Trailing);
@@ -61,9 +60,8 @@ public sealed class DockWindow : Window
     /// <summary>The browse sheet's settings link was clicked.</summary>
     public event Action? SettingsRequested;
 
-    public DockWindow(WallpaperEngine engine)
+    public DockWindow()
     {
-        _engine = engine;
         WindowStyle = WindowStyle.None;
         AllowsTransparency = true;
         Background = Brushes.Transparent;
@@ -138,7 +136,7 @@ public sealed class DockWindow : Window
         PlaylistLibrary.Shared.Changed += () => Dispatcher.InvokeAsync(Refresh);
         EntitlementManager.Shared.StateChanged += () => Dispatcher.InvokeAsync(Refresh);
         DockFavorites.Changed += () => Dispatcher.InvokeAsync(Refresh);
-        engine.PlaybackStateChanged += () => Dispatcher.InvokeAsync(FinishSet);
+        App.Engine.PlaybackStateChanged += () => Dispatcher.InvokeAsync(FinishSet);
 
         Activated += (_, _) => _blur.ShowBeneath(new WindowInteropHelper(this).Handle);
         IsVisibleChanged += (_, _) =>
@@ -340,7 +338,7 @@ public sealed class DockWindow : Window
     private void ApplyBadges()
     {
         var playing = DisplayInfo.Enumerate()
-            .Select(display => (Id: _engine.GetLoopIdForDisplay(display.DeviceId), Path: _engine.GetFilePathForDisplay(display.DeviceId)))
+            .Select(display => (Id: App.Engine.GetLoopIdForDisplay(display.DeviceId), Path: App.Engine.GetFilePathForDisplay(display.DeviceId)))
             .ToList();
         foreach (var item in _items)
         {
