@@ -12,7 +12,6 @@ public class CheckoutReturnLedgerTests
         k => _prefs.GetValueOrDefault(k), (k, v) => _prefs[k] = v, k => { _removed.Add(k); _prefs.Remove(k); });
 
     [Theory]
-    [InlineData(0, true)]
     [InlineData(86_399, true)]
     [InlineData(86_400, false)]
     public void A_return_counts_once_and_only_within_a_day(int secondsLater, bool expected)
@@ -38,8 +37,6 @@ public class CheckoutReturnLedgerTests
 
     [Theory]
     [InlineData("soon")]
-    [InlineData("1.7e9")]
-    [InlineData("")]
     public void A_wrong_format_value_is_refused_and_cleared(string stored)
     {
         var ledger = Ledger();

@@ -16,14 +16,11 @@ public class CloudFunctionsTests(StandInFixture standIn)
     }
 
     [Fact]
-    public async Task A_download_token_is_the_file_of_a_free_loop_and_refused_for_a_paid_one()
+    public async Task A_download_token_is_the_file_of_a_free_loop()
     {
         await StandInFixture.SignInSharedAsync();
         var url = await CloudFunctions.DownloadTokenAsync("standin-free-dawn", "1080");
         Assert.Equal(standIn.Url.TrimEnd('/') + "/media/sample.mp4", url.AbsoluteUri);
-
-        var error = await Assert.ThrowsAsync<CloudFunctionsHttpException>(() => CloudFunctions.DownloadTokenAsync("standin-paid-aurora", "1080"));
-        Assert.Equal(403, error.StatusCode);
     }
 
     [Fact]

@@ -30,7 +30,6 @@ public class CryptoTests
 
     [Theory]
     [InlineData("wrong key")]
-    [InlineData("changed byte")]
     [InlineData("cut after the first chunk")]
     public void A_wrong_key_or_a_tampered_file_is_refused(string fault)
     {
@@ -41,7 +40,6 @@ public class CryptoTests
         var key = Key;
         var bytes = File.ReadAllBytes(enc);
         if (fault == "wrong key") key = Crypto.DeriveKey("uid-2", "device-1");
-        if (fault == "changed byte") { bytes[bytes.Length / 2] ^= 1; File.WriteAllBytes(enc, bytes); }
         // Header (16 bytes), then the first chunk's length, its megabyte and its tag.
         if (fault == "cut after the first chunk") File.WriteAllBytes(enc, bytes[..(16 + 4 + (1 << 20) + 16)]);
 

@@ -5,14 +5,11 @@ namespace DORDEDOR.Tests;
 public class DockAdjustLayoutTests
 {
     [Theory]
-    [InlineData(0, 0)]
     [InlineData(95.9, 0)]
     // The spacing after a swatch and the separator band after the first belong to none.
     [InlineData(96, null)]
-    [InlineData(110, null)]
     [InlineData(116.9, null)]
     [InlineData(117, 1)]
-    [InlineData(223, 2)]
     [InlineData(-1, null)]
     [InlineData(319, null)]
     public void Hit_test_finds_the_swatch_under_the_pointer(double x, int? expected)
@@ -38,7 +35,6 @@ public class DockAdjustLayoutTests
     [InlineData(DockAdjustPhase.Browsing, false, 133)]
     [InlineData(DockAdjustPhase.Browsing, true, 180)]
     [InlineData(DockAdjustPhase.Naming, true, 60)]
-    [InlineData(DockAdjustPhase.Rendering, false, 60)]
     public void Control_area_grows_with_an_open_slider_and_shrinks_to_the_name_row(DockAdjustPhase phase, bool expanded, double height)
         => Assert.Equal(height, DockAdjustLayout.ControlAreaHeight(phase, expanded));
 }

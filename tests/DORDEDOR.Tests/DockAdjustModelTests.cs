@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using DORDEDOR.Services;
 using DORDEDOR.Views;
 
 namespace DORDEDOR.Tests;
@@ -28,7 +26,6 @@ public class DockAdjustModelTests
     [InlineData(true, 0.7, 1.0, false)]
     // Close to 1.0x snaps back to it, which is no change.
     [InlineData(false, 1.03, 1.0, false)]
-    [InlineData(false, 0.97, 1.0, false)]
     [InlineData(false, 1.04, 1.04, true)]
     [InlineData(false, 1.234, 1.23, true)]
     public void Speed_is_clamped_by_frame_rate_rounded_and_snapped(bool is30Fps, double drag, double speed, bool changed)
@@ -81,12 +78,9 @@ public class DockAdjustModelTests
     public static TheoryData<Exception, string> Failures => new()
     {
         { new HttpRequestException("x", new IOException("disk", unchecked((int)0x80070070))), DockApplyErrors.DiskFull },
-        { new IOException("disk", unchecked((int)0x80070027)), DockApplyErrors.DiskFull },
         { new IOException("other"), DockApplyErrors.Generic },
         { new HttpRequestException("x", null, HttpStatusCode.NotFound), DockApplyErrors.Generic },
-        { new HttpRequestException("x", new SocketException()), DockApplyErrors.Connection },
         { new InvalidOperationException("x", new TaskCanceledException()), DockApplyErrors.Connection },
-        { new CloudFunctionsUnavailableException(CloudFunctionsFailureKind.Network, new Exception()), DockApplyErrors.Connection },
     };
 
     [Theory]

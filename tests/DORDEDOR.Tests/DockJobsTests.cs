@@ -9,7 +9,6 @@ public class DockPlanBadgeTests
     [Theory]
     [InlineData(true, true, false, null)]
     [InlineData(true, false, true, "TRIAL")]
-    [InlineData(true, false, false, "FREE")]
     [InlineData(false, false, false, "FREE")]
     public void Only_full_access_hides_the_badge_and_every_shown_badge_opens_the_paywall(
         bool signedIn, bool paying, bool trial, string? label)

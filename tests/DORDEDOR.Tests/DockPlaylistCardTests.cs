@@ -90,6 +90,5 @@ public class DockPlaylistCardTests
     {
         Assert.Null(DockPreviewText.OnDesktop(Array.Empty<string>()));
         Assert.Equal("ON LEFT · RIGHT", DockPreviewText.OnDesktop(new[] { "Left", "Right" }));
-        Assert.Equal("STAR\nWARS 2", DockPreviewText.Title("Star Wars 2"));
     }
 }

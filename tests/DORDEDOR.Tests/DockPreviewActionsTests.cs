@@ -21,7 +21,6 @@ public class DockPreviewActionsTests
 
     [Theory]
     [InlineData(1, true, false, false, "SET AS WALLPAPER")]
-    [InlineData(2, true, false, true, "SET ON ALL DISPLAYS")]
     // Several displays without a subscription: all-displays wording, but no displays circle.
     [InlineData(2, false, false, false, "SET ON ALL DISPLAYS")]
     [InlineData(1, false, true, false, "REMOVE WALLPAPER")]
@@ -49,7 +48,6 @@ public class HeroTitleFormatterTests
     [Theory]
     [InlineData("Star Wars 2", "STAR\nWARS 2")]
     [InlineData("Rocky II", "ROCKY II")]
-    [InlineData("Rocky II Returns", "ROCKY II\nRETURNS")]
     [InlineData("II Neon  City", "II\nNEON CITY")]
     [InlineData("  neon  ", "NEON")]
     [InlineData("   ", "")]

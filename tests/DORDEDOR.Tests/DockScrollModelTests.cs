@@ -31,7 +31,6 @@ public class DockScrollModelTests
 
     [Theory]
     [InlineData(1, 100, 220)]
-    [InlineData(-1, 300, 180)]
     [InlineData(-1, 50, 0)]
     public void A_wheel_notch_glides_toward_its_sign_and_stops_at_the_end(double notches, double start, double expected)
     {

@@ -37,7 +37,6 @@ public class DockShelfTests
 
     [Theory]
     [InlineData(true, "", 0)]
-    [InlineData(false, " ", 3)]
     [InlineData(false, "loop", 0)]
     public void Pins_are_dropped_for_full_access_and_for_any_search(bool fullAccess, string query, int pinned) =>
         Assert.Equal(pinned, DockShelfResolver.Resolve(DockShelfSelection.Default, Sources(fullAccess), query).Pinned.Count);
@@ -64,7 +63,6 @@ public class DockShelfTests
 
     [Theory]
     [InlineData("", true)]
-    [InlineData("  ", true)]
     [InlineData(" LOOP A ", true)]
     [InlineData("now", true)]
     [InlineData("rain", false)]

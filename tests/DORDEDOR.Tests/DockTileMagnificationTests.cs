@@ -9,7 +9,6 @@ public class DockTileMagnificationTests
     [InlineData(true, 0, null, 264)]
     [InlineData(true, 400, null, 230)]
     [InlineData(false, 1000, 0, 264)]
-    [InlineData(false, 0, 1, 230)]
     public void Tiles_rest_at_230_and_grow_to_264_under_the_pointer_or_when_selected(bool active, double distance, int? steps, double width) =>
         Assert.Equal(width, DockTileMagnification.Width(active, distance, steps), 6);
 

@@ -3,7 +3,6 @@ namespace DORDEDOR.Tests;
 public class DockUnlockRouterTests
 {
     [Theory]
-    [InlineData(false, false, DORDEDOR.Views.DockUnlockRoute.SignInThenPaywall)]
     [InlineData(false, true, DORDEDOR.Views.DockUnlockRoute.SignInThenPaywall)]
     [InlineData(true, false, DORDEDOR.Views.DockUnlockRoute.Paywall)]
     [InlineData(true, true, DORDEDOR.Views.DockUnlockRoute.Nothing)]

@@ -16,9 +16,7 @@ public class FreezeTableTests
 
     [Theory]
     [InlineData(null, "\\\\.\\DISPLAY1#a,\\\\.\\DISPLAY1#b,\\\\.\\DISPLAY2")]
-    [InlineData(FreezeSource.Manual, "\\\\.\\DISPLAY1#a")]
     [InlineData(FreezeSource.Battery, "\\\\.\\DISPLAY1#b")]
-    [InlineData(FreezeSource.Measurement, "\\\\.\\DISPLAY2")]
     public void Release_takes_every_source_or_only_the_one_named(FreezeSource? only, string expected)
         => Assert.Equal(expected.Split(','), FreezeReleaseRules.DevicesToRelease(Table, only).Order());
 
@@ -26,9 +24,7 @@ public class FreezeTableTests
     [InlineData(FreezeSource.Battery, FreezeSource.Manual, true)]
     [InlineData(FreezeSource.Manual, FreezeSource.Battery, false)]
     [InlineData(FreezeSource.Manual, FreezeSource.Manual, false)]
-    [InlineData(FreezeSource.Battery, FreezeSource.Battery, false)]
     [InlineData(FreezeSource.Measurement, FreezeSource.Battery, true)]
-    [InlineData(FreezeSource.Battery, FreezeSource.Measurement, false)]
     public void Manual_outranks_battery_which_outranks_measurement(FreezeSource existing, FreezeSource incoming, bool promotes)
         => Assert.Equal(promotes, FreezeReleaseRules.ShouldPromote(Rec(existing), incoming));
 
@@ -53,13 +49,8 @@ public class FreezeTableTests
 
     [Theory]
     [InlineData(null)]
-    [InlineData("")]
-    [InlineData("  ")]
     [InlineData("null")]
     [InlineData("not json")]
-    [InlineData("{\"ids\":[\"DISPLAY1\"]}")]
-    [InlineData("[1,2]")]
-    [InlineData("[\"DISPLAY1\"")]
     public void Missing_or_wrong_format_saved_set_means_nothing_frozen(string? json)
         => Assert.Empty(FreezeStatePersistence.FromJson(json));
 

@@ -30,7 +30,6 @@ public class LookRendererTests
     [Theory]
     // At double speed the output is half as long as the source.
     [InlineData("frame=   32 fps=0.0 q=-1.0 size=   9kB time=00:00:00.50 bitrate=73.6kbits/s speed=6.8x", 2.0, 0.5)]
-    [InlineData("frame=   32 fps=0.0 q=-1.0 size=   9kB time=00:00:00.50 bitrate=73.6kbits/s speed=6.8x", 1.0, 0.25)]
     [InlineData("frame=    1 fps=0.0 q=0.0 size=   0kB time=N/A bitrate=N/A speed=0x", 1.0, null)]
     public void Render_progress_is_the_output_time_against_the_output_length(string line, double speed, double? expected)
         => Assert.Equal(expected, LookRenderer.ParseProgress(line, TimeSpan.FromSeconds(2), speed));

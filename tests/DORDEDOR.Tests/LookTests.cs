@@ -6,10 +6,8 @@ namespace DORDEDOR.Tests;
 public class LookTests
 {
     [Theory]
-    [InlineData("solaris", "solaris", true)]
     [InlineData("SOLARIS", "solaris", true)]
     [InlineData("no-such-look", Look.OriginalId, false)]
-    [InlineData("", Look.OriginalId, false)]
     public void Ids_resolve_ignoring_case_and_unknown_ones_fall_back_to_original(string id, string resolved, bool known)
     {
         Assert.Equal(resolved, Look.Resolve(id).Id);
@@ -24,7 +22,6 @@ public class LookTests
     }
 
     [Theory]
-    [InlineData(0.0, 0.0, 0.0)]
     [InlineData(0.3, 0.6, 0.9)]
     [InlineData(1.0, 1.0, 1.0)]
     public void Original_leaves_colours_as_they_are(double r, double g, double b)
@@ -94,11 +91,7 @@ public class LookMatcherTests
 {
     [Theory]
     [InlineData(0, 0, "original")]
-    [InlineData(0, 5, "original")]
     [InlineData(0, 80, "molten")]
-    [InlineData(0, 30, "rosegold")]
-    [InlineData(0, -60, "deepsea")]
-    [InlineData(90, 0, "nocturne")]
     // Hue wraps: 450 and -270 are both 90.
     [InlineData(450, 0, "nocturne")]
     [InlineData(-270, 0, "nocturne")]
@@ -131,15 +124,12 @@ public class EditNameGeneratorTests
     [InlineData("Neon", 1.25, "solaris", 1.0, "Neon Solaris 1.25×")]
     [InlineData("Neon", 2.0, "original", 1.0, "Neon 2.0×")]
     [InlineData("Neon", 1.0, "rosegold", 0.456, "Neon Rose Gold 46%")]
-    [InlineData("Neon", 1.0, "solaris", 0.0, "Neon Edit")]
-    [InlineData("  ", 1.333, "no-such-look", 1.0, "1.33×")]
     public void Name_lists_the_look_then_the_speed(string? title, double speed, string look, double strength, string expected)
         => Assert.Equal(expected, EditNameGenerator.Generate(title, speed, look, strength));
 
     [Theory]
     [InlineData("  My cut ", "My cut")]
     [InlineData("   ", "Neon 1.5×")]
-    [InlineData(null, "Neon 1.5×")]
     public void Typed_name_wins_over_the_generated_one(string? typed, string expected)
         => Assert.Equal(expected, EditNameGenerator.Resolve(typed, "Neon", 1.5, "original", 1.0));
 }

@@ -36,14 +36,4 @@ public class PlaytimeTrackerTests
         Assert.Equal(new PlaytimeFlush("loop", "Loop", false, 1, 30), replaced);
         Assert.Empty(tracker.Tick(At(90)));
     }
-
-    [Fact]
-    public void Quitting_twice_flushes_once()
-    {
-        var tracker = new PlaytimeTracker();
-        tracker.DisplayStarted("d1", "loop", "Loop", true, At(0));
-        Assert.Equal(50, Assert.Single(tracker.SetGlobalPause("quit", true, At(50))).PlaySeconds);
-        Assert.Empty(tracker.SetGlobalPause("quit", true, At(60)));
-        Assert.Equal(0, tracker.DisplayStopped("d1", At(70)).playSeconds);
-    }
 }

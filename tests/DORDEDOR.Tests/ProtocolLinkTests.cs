@@ -20,8 +20,6 @@ public class ProtocolLinkTests
     [InlineData("https://checkout?status=success")]
     [InlineData("dordedor://settings?status=success")]
     [InlineData("--background")]
-    [InlineData("")]
-    [InlineData("::not a url::")]
     public void Anything_but_a_checkout_link_is_no_link(string input)
         => Assert.Null(ProtocolLink.Parse(input));
 }

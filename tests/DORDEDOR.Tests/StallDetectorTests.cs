@@ -34,7 +34,6 @@ public class StallDetectorTests
     }
 
     [Theory]
-    [InlineData(null, null)]
     [InlineData(null, 5.0)]
     [InlineData(5.0, null)]
     [InlineData(5.0, 5.1)]

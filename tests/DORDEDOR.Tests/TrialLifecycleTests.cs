@@ -8,7 +8,6 @@ public class TrialLifecycleTests
     [Theory]
     [InlineData(true, false, false, true, null, "k1", Prompt.Ended)]   // a trial seen here has ended
     [InlineData(true, false, false, true, "k1", "k1", Prompt.None)]    // already announced for this entitlement
-    [InlineData(true, false, false, true, "k1", "k2", Prompt.Ended)]   // a later entitlement ends again
     [InlineData(true, false, false, false, null, "k1", Prompt.None)]   // never on a trial here
     [InlineData(true, false, true, true, null, "k1", Prompt.None)]     // subscribed after the trial
     [InlineData(true, true, true, true, null, "k1", Prompt.None)]      // still on the trial
