@@ -116,9 +116,6 @@ public partial class App : System.Windows.Application
         // AppContext switches are generally read when the input stack first initialises, so this
         // must run before any window is created to take effect.
         base.OnStartup(e);
-        // Created here, on the UI thread, before any background analytics send can touch it first:
-        // AuthManager raises StateChanged on the context it was created on.
-        _ = AuthManager.Shared;
         // We never interact with the Pen/Stylus layer — disable it process-wide.
         AppContext.SetSwitch("Switch.System.Windows.Input.Stylus.DisableStylusAndTouchSupport", true);
 
@@ -167,6 +164,9 @@ public partial class App : System.Windows.Application
             Shutdown();
             return;
         }
+        // Created here, on the UI thread, once this is the only instance (a relaying launch restores
+        // no session): AuthManager raises StateChanged on the context it was created on.
+        _ = AuthManager.Shared;
         // The app lives in the tray with windows that hide and show, so closing the last window
         // must not end the process. Only an explicit Shutdown ends it.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;

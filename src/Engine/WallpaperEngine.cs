@@ -27,6 +27,8 @@ public sealed class WallpaperEngine
     private readonly Dictionary<string, WallpaperWindow> _windows = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, FreezeRecord> _frozen = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _decrypted = new(StringComparer.OrdinalIgnoreCase);
+    // The cache's references per decrypted temp: displays that share a temp share its references.
+    private readonly Dictionary<string, int> _decryptedRefs = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _occluded = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, double?> _lastPos = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _stallReported = new(StringComparer.OrdinalIgnoreCase);
@@ -34,6 +36,8 @@ public sealed class WallpaperEngine
     private string? _playlistItemId;
     private bool _systemPause;
     private bool _onBattery;
+    // The manual freezes saved at the last quit were taken back, or dropped by a user's play.
+    private bool _savedFreezesTaken;
     private bool _checkingStalls;
     private DispatcherTimer? _watchdog;
     private HwndSource? _explorerWatch;
@@ -106,30 +110,27 @@ public sealed class WallpaperEngine
     /// <summary>
     /// Restores the last session: per display its assignment, else <paramref name="lastLoopId"/>,
     /// each id first through <see cref="ShouldSkipPaidLoop"/>. With <paramref name="restoreFreezes"/>
-    /// the persisted manual freezes come back as their still frames.
+    /// the persisted manual freezes come back as their still frames. <paramref name="onlyDisplays"/>
+    /// restores just those displays (ones that appeared), leaving the others as they are.
     /// </summary>
-    public async Task RestoreAsync(string? lastLoopId, bool restoreFreezes)
+    public async Task RestoreAsync(string? lastLoopId, bool restoreFreezes, IReadOnlyList<string>? onlyDisplays = null)
     {
         if (WallpaperWindow.ResolveVerifiedMpv() is null) return;
         var displays = DisplayInfo.Enumerate();
         var picks = WallpaperRestoreRules.Restore(
-            displays.Select(d => d.DeviceId), DisplayAssignments.Shared.All, lastLoopId, ShouldSkipPaidLoop);
-        var manual = restoreFreezes
-            ? FreezeStatePersistence.FromJson(Preferences.Get(FreezeStatePersistence.ManualFreezesKey))
-            : new HashSet<string>();
+            onlyDisplays ?? displays.Select(d => d.DeviceId), DisplayAssignments.Shared.All, lastLoopId, ShouldSkipPaidLoop);
+        var manual = restoreFreezes ? TakeSavedFreezes() : new HashSet<string>();
         var ready = new List<(string DeviceId, WindowState Shown)>();
         foreach (var (deviceId, loopId) in picks)
         {
             try { ready.Add((deviceId, new WindowState(loopId, await CacheManager.Shared.DecryptForPlaybackAsync(loopId)))); }
             catch (Exception ex) { Console.Error.WriteLine($"[WallpaperEngine] restore of {loopId} failed: {ex.Message}"); }
         }
-        _playlistItemId = null;
+        if (onlyDisplays is null) _playlistItemId = null;
         foreach (var (deviceId, shown) in ready)
         {
             _table[deviceId] = shown;
-            var still = StillPathFor(deviceId);
-            if (manual.Contains(deviceId) && File.Exists(still))
-                _frozen[deviceId] = new FreezeRecord(FreezeSource.Manual, still, shown.LoopId, Environment.TickCount64);
+            FreezeIfSaved(manual, deviceId, shown.LoopId);
         }
         foreach (var (deviceId, shown) in ready)
         {
@@ -144,11 +145,13 @@ public sealed class WallpaperEngine
             // Play time for a display restored frozen starts held.
             if (_frozen.ContainsKey(deviceId)) AnalyticsService.NotePlaytimeFreeze(deviceId, true);
         }
+        // A machine on battery at restore freezes as a switch to battery would.
+        if (_onBattery) foreach (var (deviceId, _) in ready) await FreezeDisplayAsync(deviceId, FreezeSource.Battery);
     }
 
     /// <summary>
-    /// Records <paramref name="path"/> as every display's decrypted temp (null: none). Each display
-    /// holds one reference and hands it back to the cache when its content changes or stops.
+    /// Records <paramref name="path"/> as every display's decrypted temp (null: none). The displays
+    /// share its one reference, handed back to the cache once none of them plays it.
     /// </summary>
     public void SetDecryptedPath(string? path)
     {
@@ -157,6 +160,7 @@ public sealed class WallpaperEngine
             ReleaseDecrypted(deviceId);
             if (path is not null) _decrypted[deviceId] = path;
         }
+        if (path is not null && _table.Count > 0) HoldDecrypted(path);
     }
 
     /// <summary>Records one display's decrypted temp (one reference, handed back later).</summary>
@@ -164,6 +168,7 @@ public sealed class WallpaperEngine
     {
         ReleaseDecrypted(deviceId);
         _decrypted[deviceId] = path;
+        HoldDecrypted(path);
     }
 
     // ── Stop ─────────────────────────────────────────────
@@ -224,6 +229,7 @@ public sealed class WallpaperEngine
     /// </summary>
     public void ClearFreezesForUserPlay(Optional<string>? deviceId)
     {
+        _savedFreezesTaken = true;
         var ids = deviceId is { } one ? new List<string> { one.Value } : _frozen.Keys.ToList();
         if (Release(ids, "user_play").Count > 0) FreezeStateChanged?.Invoke();
     }
@@ -263,6 +269,7 @@ public sealed class WallpaperEngine
             if ((uint)msg == taskbarCreated) RebuildWindows();
             return 0;
         });
+        _onBattery = OnBattery();
         // Subscribed on the UI thread, so SystemEvents raises these there.
         SystemEvents.DisplaySettingsChanged += (_, _) => OnDisplaySettingsChanged();
         SystemEvents.PowerModeChanged += (_, e) =>
@@ -279,10 +286,15 @@ public sealed class WallpaperEngine
     private void Apply(IReadOnlyList<DisplayDescriptor> displays, string filePath, string? loopId, bool restart)
     {
         if (WallpaperWindow.ResolveVerifiedMpv() is null) return;
+        var shown = new WindowState(loopId ?? "", filePath);
+        // The session's first play with no user play before it (an import or a playlist restored at
+        // launch) takes back the saved manual freezes, as RestoreAsync does.
+        var restoring = !_savedFreezesTaken;
+        var manual = restoring ? TakeSavedFreezes() : new HashSet<string>();
+        var restored = displays.Select(d => d.DeviceId).Where(id => FreezeIfSaved(manual, id, shown.LoopId)).ToList();
         // Stop() leaves the saved manual freezes for the next launch; a play after it means the
         // session goes on, so the saved set follows this session's freezes again.
         PersistManualFreezes();
-        var shown = new WindowState(loopId ?? "", filePath);
         var live = displays.Where(d => !_frozen.ContainsKey(d.DeviceId)).Select(d => d.DeviceId).ToList();
         var current = restart
             ? new Dictionary<string, WindowState>()
@@ -298,8 +310,27 @@ public sealed class WallpaperEngine
             Show(deviceId, displays);
             ReleaseDecrypted(deviceId);
         }
+        foreach (var deviceId in restored) Show(deviceId, displays);
+        if (restored.Count > 0) FreezeStateChanged?.Invoke();
         PlaybackStateChanged?.Invoke();
-        foreach (var deviceId in plan.Spawn) LoopStartedOnDisplay?.Invoke(deviceId, shown.LoopId);
+        foreach (var deviceId in plan.Spawn.Concat(restored)) LoopStartedOnDisplay?.Invoke(deviceId, shown.LoopId);
+        foreach (var deviceId in restored) AnalyticsService.NotePlaytimeFreeze(deviceId, true);
+        if (restoring && _onBattery) _ = FreezeAllAsync(FreezeSource.Battery);
+    }
+
+    private HashSet<string> TakeSavedFreezes()
+    {
+        _savedFreezesTaken = true;
+        return FreezeStatePersistence.FromJson(Preferences.Get(FreezeStatePersistence.ManualFreezesKey));
+    }
+
+    /// <summary>Freezes the display to its saved still when its manual freeze was saved and the still is kept.</summary>
+    private bool FreezeIfSaved(HashSet<string> manual, string deviceId, string loopId)
+    {
+        var still = StillPathFor(deviceId);
+        if (!manual.Contains(deviceId) || !File.Exists(still)) return false;
+        _frozen[deviceId] = new FreezeRecord(FreezeSource.Manual, still, loopId, Environment.TickCount64);
+        return true;
     }
 
     /// <summary>Puts the display's state on its window (made and attached first when missing): the still when frozen, else the player.</summary>
@@ -415,9 +446,14 @@ public sealed class WallpaperEngine
     private bool Held(string deviceId)
         => !FreezeResumeRules.ShouldResumeOnUnfreeze(_occluded.Contains(deviceId), _systemPause, isPaused: false);
 
+    private void HoldDecrypted(string path) => _decryptedRefs[path] = _decryptedRefs.GetValueOrDefault(path) + 1;
+
+    /// <summary>Drops the display's temp; its references go back to the cache once no display plays it.</summary>
     private void ReleaseDecrypted(string deviceId)
     {
-        if (_decrypted.Remove(deviceId, out var path)) CacheManager.Shared.CleanupDecryptedFile(path);
+        if (!_decrypted.Remove(deviceId, out var path) || _decrypted.ContainsValue(path)) return;
+        _decryptedRefs.Remove(path, out var refs);
+        for (var i = 0; i < refs; i++) CacheManager.Shared.CleanupDecryptedFile(path);
     }
 
     private void PersistManualFreezes()
@@ -456,19 +492,24 @@ public sealed class WallpaperEngine
             else if (_windows.TryGetValue(deviceId, out var window))
                 window.Place(display.Bounds);
         }
+        // A display new to the table (connected, or back after sleep) gets what a restore puts there.
+        var added = displays.Select(d => d.DeviceId).Where(id => !_table.ContainsKey(id)).ToList();
+        if (added.Count > 0) _ = RestoreAsync(Preferences.Get("lastLoopId"), false, added);
         DisplaysChanged?.Invoke();
     }
 
     private void OnPowerLineChanged()
     {
-        var onBattery = System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus
-                        == System.Windows.Forms.PowerLineStatus.Offline;
+        var onBattery = OnBattery();
         if (onBattery == _onBattery) return;
         _onBattery = onBattery;
         _ = onBattery
             ? FreezeAllAsync(FreezeSource.Battery)
             : UnfreezeAsync(FreezeReleaseRules.DevicesToRelease(_frozen, FreezeSource.Battery), "battery");
     }
+
+    private static bool OnBattery()
+        => System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Offline;
 
     private void EnsureWatchdog()
     {

@@ -6,7 +6,7 @@ namespace DORDEDOR.Models;
 /// </summary>
 public sealed class EditRenderTracker
 {
-    private static readonly EditRenderState Idle = new(false, 0, null);
+    private static readonly EditRenderState Idle = new(0, null);
 
     private readonly object _gate = new();
     private readonly Dictionary<string, Task> _running = new();
@@ -32,7 +32,7 @@ public sealed class EditRenderTracker
         {
             if (_running.TryGetValue(editId, out var running)) return running;
             _running[editId] = done.Task;
-            _states[editId] = new EditRenderState(true, 0, null);
+            _states[editId] = new EditRenderState(0, null);
         }
         Changed?.Invoke(editId);
         _ = RenderAsync(editId, render, done);
@@ -48,7 +48,7 @@ public sealed class EditRenderTracker
         {
             _running.Remove(editId);
             if (failure is null) _states.Remove(editId);
-            else _states[editId] = new EditRenderState(false, _states[editId].Progress, failure.Message);
+            else _states[editId] = new EditRenderState(_states[editId].Progress, failure.Message);
         }
         // Completed before listeners run, so a throwing listener can't leave the callers waiting.
         if (failure is null) done.SetResult();
@@ -62,7 +62,7 @@ public sealed class EditRenderTracker
         {
             // A late report after the render ended must not bring its state back.
             if (!_running.ContainsKey(editId)) return;
-            _states[editId] = new EditRenderState(true, Math.Clamp(progress, 0, 1), null);
+            _states[editId] = new EditRenderState(Math.Clamp(progress, 0, 1), null);
         }
         Changed?.Invoke(editId);
     }

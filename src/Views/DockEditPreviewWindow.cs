@@ -146,7 +146,7 @@ public sealed class DockEditPreviewWindow : Window
             _setting = true;
             _primaryLabel.Text = "SETTING…";
             bool ok;
-            try { ok = SetRequested is { } set && await set(edit); }
+            try { ok = await MaterializeAsync(edit) && SetRequested is { } set && await set(edit); }
             finally { _setting = false; }
             if (!ok) { _primaryLabel.Text = "SET AS WALLPAPER"; return; }
             _ending.Play(_primary, () =>
@@ -156,6 +156,38 @@ public sealed class DockEditPreviewWindow : Window
             });
         };
         return pill;
+    }
+
+    /// <summary>
+    /// Renders an edit that is not on disk (its render failed or never ran), with the render's
+    /// progress on the pill; false, with the render's error shown, when it fails again.
+    /// </summary>
+    private async Task<bool> MaterializeAsync(LoopEdit edit)
+    {
+        if (LoopEditLibrary.Shared.IsMaterialized(edit.Id)) return true;
+        // Raised on the render's thread, for every edit's render.
+        void ShowProgress(string editId)
+        {
+            if (editId == edit.Id) Dispatcher.InvokeAsync(() =>
+            {
+                if (_setting && _edit == edit)
+                    _primaryLabel.Text = $"RENDERING {(int)Math.Round(LoopEditLibrary.Shared.RenderState(edit.Id).Progress * 100)}%";
+            });
+        }
+        LoopEditLibrary.Shared.RenderChanged += ShowProgress;
+        try
+        {
+            await LoopEditLibrary.Shared.MaterializeAsync(edit);
+            _primaryLabel.Text = "SETTING…";
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine($"[DockEditPreviewWindow] render failed: {ex.Message}");
+            NoticeDialog.Show("This version didn't finish rendering.", LoopEditLibrary.Shared.RenderState(edit.Id).Error ?? ex.Message);
+            return false;
+        }
+        finally { LoopEditLibrary.Shared.RenderChanged -= ShowProgress; }
     }
 
     private Border DeleteCircle()

@@ -93,8 +93,8 @@ public sealed class DockPerfPanel : StackPanel
     public void StartSampling()
     {
         // Cancels and disposes any loop still running, so a second StartSampling call never leaves
-        // two loops writing the same tiles.
-        StopSampling();
+        // two loops writing the same tiles. A result that landed while the panel was closed stays.
+        StopLoop();
         _measurement.PhaseChanged += ShowMeasurement;
         ShowMeasurement();
         _cts = new CancellationTokenSource();
@@ -104,12 +104,17 @@ public sealed class DockPerfPanel : StackPanel
 
     public void StopSampling()
     {
+        StopLoop();
+        // A closing panel leaves no stale result or "measuring" caption for the next open.
+        _measurement.Reset();
+    }
+
+    private void StopLoop()
+    {
         _cts?.Cancel();
         _cts?.Dispose();
         _cts = null;
         _measurement.PhaseChanged -= ShowMeasurement;
-        // A closing panel leaves no stale result or "measuring" caption for the next open.
-        _measurement.Reset();
     }
 
     private void ShowMeasurement() => _measureLabel.Text = _measurement.Current switch

@@ -64,6 +64,8 @@ public static class DockWallpaperApply
         CacheManager.Shared.WriteCurrentLoopPath(decrypted);
         App.ClearNextPlaySource();
         Preferences.Set("lastLoopId", loop.Id);
+        // Every display now shows this loop, so no older per-display pick comes back at restore.
+        DisplayAssignments.Shared.ClearAll();
         // A catalogue loop replaces any uploaded video, so the custom-wallpaper pair is cleared.
         Preferences.Remove("customWallpaperVideoId");
         Preferences.Remove("customWallpaperName");
@@ -194,6 +196,7 @@ public static class DockWallpaperApply
         Preferences.Set("customWallpaperVideoId", video.Id);
         Preferences.Set("customWallpaperName", video.FileName);
         Preferences.Remove("lastLoopId");
+        DisplayAssignments.Shared.ClearAll();
         CacheManager.Shared.WriteCurrentLoopPath(video.FilePath);
     }
 
@@ -228,6 +231,7 @@ public static class DockWallpaperApply
         Preferences.Remove("customWallpaperVideoId");
         Preferences.Remove("customWallpaperName");
         Preferences.Remove("lastLoopId");
+        DisplayAssignments.Shared.ClearAll();
 
         return DockApplyResult.Ok;
     }

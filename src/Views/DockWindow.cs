@@ -134,6 +134,8 @@ public sealed class DockWindow : Window
         LoopEditLibrary.Shared.Changed += () => Dispatcher.InvokeAsync(Refresh);
         UserVideoLibrary.Shared.Changed += () => Dispatcher.InvokeAsync(Refresh);
         PlaylistLibrary.Shared.Changed += () => Dispatcher.InvokeAsync(Refresh);
+        CacheManager.Shared.DownloadCompleted += _ => Dispatcher.InvokeAsync(Refresh);
+        CacheManager.Shared.Changed += () => Dispatcher.InvokeAsync(Refresh);
         EntitlementManager.Shared.StateChanged += () => Dispatcher.InvokeAsync(Refresh);
         DockFavorites.Changed += () => Dispatcher.InvokeAsync(Refresh);
         App.Engine.PlaybackStateChanged += () => Dispatcher.InvokeAsync(FinishSet);
@@ -231,7 +233,8 @@ public sealed class DockWindow : Window
             ? new Thickness(0, DockChromeLayout.PlanBadgeRowGap, 0, 0)
             : new Thickness(DockChromeLayout.PlanBadgeGap, 0, 0, 0);
         _stripArea.Height = horizontal ? DockChromeLayout.HorizontalStripHeight() : double.NaN;
-        _stripArea.VerticalAlignment = along;
+        // A column's strip takes the height left under the chrome: the strip, a Canvas, measures as 0×0.
+        _stripArea.VerticalAlignment = horizontal ? along : VerticalAlignment.Stretch;
         // The chevrons mark the strip's two ends, on the tiles' side of the column.
         _leadingHost.HorizontalAlignment = vertical ? across : HorizontalAlignment.Left;
         _leadingHost.VerticalAlignment = VerticalAlignment.Top;

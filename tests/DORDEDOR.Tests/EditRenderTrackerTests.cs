@@ -22,10 +22,10 @@ public class EditRenderTrackerTests
 
         Assert.Same(first, second);
         Assert.Equal(1, renders);
-        Assert.Equal(new EditRenderState(true, 0.5, null), tracker.State("e1"));
+        Assert.Equal(new EditRenderState(0.5, null), tracker.State("e1"));
         release.SetResult();
         await second;
-        Assert.False(tracker.State("e1").IsRendering);
+        Assert.Equal(new EditRenderState(0, null), tracker.State("e1"));
     }
 
     [Fact]
