@@ -76,6 +76,9 @@ public static class StandInBackend
         app.MapPost("/v1/accounts:signUp", async (HttpRequest request) =>
         {
             var (email, password) = await CredentialsAsync(request);
+            var refusal = email.Length == 0 ? "MISSING_EMAIL" : password.Length == 0 ? "MISSING_PASSWORD"
+                : !email.Contains('@') ? "INVALID_EMAIL" : password.Length < 6 ? "WEAK_PASSWORD" : null;
+            if (refusal is not null) return AuthError(refusal);
             var account = new Account(NewId(), password);
             return accounts.TryAdd(email, account) ? Session(account) : AuthError("EMAIL_EXISTS");
         });
@@ -87,7 +90,10 @@ public static class StandInBackend
         });
         app.MapPost("/v1/token", async (HttpRequest request) =>
         {
-            var refresh = (string?)(await request.ReadFormAsync())["refresh_token"];
+            // A body that is not a form carries no refresh token.
+            string? refresh = null;
+            try { refresh = (await request.ReadFormAsync())["refresh_token"]; }
+            catch (Exception) { }
             if (refresh is null || !refreshTokens.TryGetValue(refresh, out var account))
                 return AuthError("INVALID_REFRESH_TOKEN");
             return Results.Json(new
@@ -178,10 +184,11 @@ public static class StandInBackend
                 case "createSubscriptionCheckout" or "createPurchaseCheckout":
                     return Refused("Billing is not available (stand-in).");
                 case "downloadToken":
-                    var loop = loops.FirstOrDefault(l => Str(l, "id") == Str(body, "loopId"));
+                    var loop = loops.FirstOrDefault(l => Str(l, "id") == Str(body, "loopId") && l!["active"]?.GetValue<bool>() == true);
                     if (loop is null) return Results.Json(new { error = "No such loop." }, statusCode: 404);
                     // Paid loops need an entitlement, which the stand-in never grants.
-                    if (loop["free"]?.GetValue<bool>() != true || Str(loop, "permanentVideoUrl") is not { } file)
+                    if (loop["free"]?.GetValue<bool>() != true
+                        || (Str(loop["videoUrls"], Str(body, "variant") ?? "") ?? Str(loop, "permanentVideoUrl")) is not { } file)
                         return Refused("This loop needs an entitlement.");
                     return Results.Json(new { url = file.Replace("{base}", BaseOf(request)) });
                 case "listLoopEdits":

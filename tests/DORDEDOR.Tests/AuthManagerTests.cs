@@ -38,6 +38,7 @@ public class AuthManagerTests(StandInFixture standIn)
     [InlineData(false, "wrong-password", "Wrong email or password.")]
     [InlineData(false, "", "Enter your email and password.")]
     [InlineData(true, Password, "An account with this email already exists. Sign in instead.")]
+    [InlineData(true, "abc", "Choose a password of at least 6 characters.")]
     public async Task A_refused_sign_in_or_sign_up_says_why_and_stays_signed_out(bool signUp, string password, string message)
     {
         var email = NewEmail();
