@@ -35,13 +35,12 @@ public class CheckoutReturnLedgerTests
         Assert.True(ledger.ConsumeOnActive("u1", Returned));
     }
 
-    [Theory]
-    [InlineData("soon")]
-    public void A_wrong_format_value_is_refused_and_cleared(string stored)
+    [Fact]
+    public void A_wrong_format_value_is_refused_and_cleared()
     {
         var ledger = Ledger();
         ledger.NoteReturn("u1", Returned);
-        _prefs[_prefs.Keys.Single()] = stored;
+        _prefs[_prefs.Keys.Single()] = "soon";
 
         Assert.False(ledger.ConsumeOnActive("u1", Returned));
         Assert.Empty(_prefs);

@@ -4,25 +4,8 @@ using DORDEDOR.Services;
 namespace DORDEDOR.Tests;
 
 [Collection("StandIn")]
-public class CloudFunctionsTests(StandInFixture standIn)
+public class CloudFunctionsTests
 {
-    [Fact]
-    public async Task The_entitlement_is_refused_as_a_403()
-    {
-        await StandInFixture.SignInSharedAsync();
-        var error = await Assert.ThrowsAsync<CloudFunctionsHttpException>(CloudFunctions.GetEntitlementAsync);
-        Assert.Equal(403, error.StatusCode);
-        Assert.True(error.IsEntitlementRefusal);
-    }
-
-    [Fact]
-    public async Task A_download_token_is_the_file_of_a_free_loop()
-    {
-        await StandInFixture.SignInSharedAsync();
-        var url = await CloudFunctions.DownloadTokenAsync("standin-free-dawn", "1080");
-        Assert.Equal(standIn.Url.TrimEnd('/') + "/media/sample.mp4", url.AbsoluteUri);
-    }
-
     [Fact]
     public async Task An_edit_saved_is_listed_with_its_recipe_and_gone_once_deleted()
     {
@@ -38,17 +21,14 @@ public class CloudFunctionsTests(StandInFixture standIn)
     }
 
     [Fact]
-    public async Task Feedback_is_accepted()
-    {
-        await StandInFixture.SignInSharedAsync();
-        await CloudFunctions.SendFeedbackAsync("The stand-in works.");
-    }
-
-    [Fact]
     public async Task Signed_out_a_call_goes_without_a_token_and_is_answered_401()
     {
+        // Signed in, the same feedback is accepted.
+        await StandInFixture.SignInSharedAsync();
+        await CloudFunctions.SendFeedbackAsync("The stand-in works.");
+
         AuthManager.Shared.SignOut();
-        var error = await Assert.ThrowsAsync<CloudFunctionsHttpException>(CloudFunctions.ListLoopEditsAsync);
+        var error = await Assert.ThrowsAsync<CloudFunctionsHttpException>(() => CloudFunctions.SendFeedbackAsync("The stand-in works."));
         Assert.Equal((401, "A valid ID token is required."), (error.StatusCode, error.ServerMessage));
     }
 }

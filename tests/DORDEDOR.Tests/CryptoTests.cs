@@ -23,7 +23,8 @@ public class CryptoTests
         var dir = Folder();
         var plain = Video();
         File.WriteAllBytes(Path.Combine(dir, "a.mp4"), plain);
-        Crypto.EncryptFileChunked(Path.Combine(dir, "a.mp4"), Path.Combine(dir, "a.enc"), Key);
+        Crypto.EncryptFileReplacing(Path.Combine(dir, "a.mp4"), Path.Combine(dir, "a.enc"), Key);
+        Assert.False(File.Exists(Path.Combine(dir, "a.enc.new")));
         Crypto.DecryptFileChunked(Path.Combine(dir, "a.enc"), Path.Combine(dir, "b.mp4"), Key);
         Assert.Equal(plain, File.ReadAllBytes(Path.Combine(dir, "b.mp4")));
     }
@@ -57,21 +58,5 @@ public class CryptoTests
         Assert.True(Crypto.IsChunkedFormat(Path.Combine(dir, "a.enc")));
         Assert.False(Crypto.IsChunkedFormat(Path.Combine(dir, "a.mp4")));
         Assert.False(Crypto.IsChunkedFormat(Path.Combine(dir, "short.enc")));
-    }
-
-    [Fact]
-    public void Replacing_swaps_in_the_new_file_and_leaves_no_staged_copy()
-    {
-        var dir = Folder();
-        var enc = Path.Combine(dir, "a.enc");
-        File.WriteAllBytes(enc, [1, 2, 3]);
-        var plain = Video();
-        File.WriteAllBytes(Path.Combine(dir, "a.mp4"), plain);
-
-        Crypto.EncryptFileReplacing(Path.Combine(dir, "a.mp4"), enc, Key);
-
-        Assert.False(File.Exists(enc + ".new"));
-        Crypto.DecryptFileChunked(enc, Path.Combine(dir, "b.mp4"), Key);
-        Assert.Equal(plain, File.ReadAllBytes(Path.Combine(dir, "b.mp4")));
     }
 }

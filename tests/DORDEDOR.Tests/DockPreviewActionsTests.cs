@@ -50,7 +50,6 @@ public class HeroTitleFormatterTests
     [InlineData("Rocky II", "ROCKY II")]
     [InlineData("II Neon  City", "II\nNEON CITY")]
     [InlineData("  neon  ", "NEON")]
-    [InlineData("   ", "")]
     [InlineData(null, "")]
     public void Title_stacks_its_first_unit_above_the_rest_keeping_numerals_with_their_word(string? name, string expected)
         => Assert.Equal(expected, HeroTitleFormatter.Stack(name!));

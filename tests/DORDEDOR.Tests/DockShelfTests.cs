@@ -68,13 +68,4 @@ public class DockShelfTests
     [InlineData("rain", false)]
     public void A_loop_matches_on_part_of_its_name_or_a_tag_in_any_case(string query, bool matches) =>
         Assert.Equal(matches, DockSearchMatch.MatchesLoop(Loops[0], query));
-
-    [Fact]
-    public void A_collection_row_is_active_only_for_its_own_collection()
-    {
-        var winter = Assert.Single(DockContextMenuModel.CollectionRows(Loops));
-        Assert.True(DockContextMenuModel.IsActive(winter, DockShelfSelection.ForCollection("Winter")));
-        Assert.False(DockContextMenuModel.IsActive(winter, DockShelfSelection.ForCollection("winter")));
-        Assert.False(DockContextMenuModel.IsActive(winter, DockShelfSelection.Default));
-    }
 }

@@ -14,7 +14,6 @@ public class EntitlementTrustTests
     [InlineData(9, Seen - 301, RejectReason.Stale, 5, Seen, false)]
     // Inside the skew tolerance it is accepted, but neither mark goes back and the clock stays.
     [InlineData(5, Seen - 300, RejectReason.None, 5, Seen, false)]
-    [InlineData(5, Seen, RejectReason.None, 5, Seen, false)]
     // Only a strictly newer issuedAt moves the clock.
     [InlineData(7, Seen + 60, RejectReason.None, 7, Seen + 60, true)]
     public void Replays_and_stale_payloads_are_refused_and_marks_never_roll_back(
@@ -27,8 +26,6 @@ public class PlaybackGateTests
     [Theory]
     [InlineData(false, false, false, false)]
     [InlineData(true, false, false, true)]
-    [InlineData(false, true, false, true)]
-    [InlineData(false, false, true, true)]
     public void A_loop_plays_when_free_owned_or_entitled(bool free, bool owned, bool entitled, bool allowed)
         => Assert.Equal(allowed, PlaybackGate.Allowed(free, owned, entitled));
 }

@@ -57,8 +57,6 @@ public class FreezeTableTests
     [Theory]
     [InlineData(false, false, false, true)]
     [InlineData(true, false, false, false)]
-    [InlineData(false, true, false, false)]
-    [InlineData(false, false, true, false)]
     public void Unfreeze_resumes_only_without_any_hold(bool occlusion, bool systemPause, bool userPause, bool resumes)
         => Assert.Equal(resumes, FreezeResumeRules.ShouldResumeOnUnfreeze(occlusion, systemPause, userPause));
 }

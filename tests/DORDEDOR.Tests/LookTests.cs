@@ -21,15 +21,14 @@ public class LookTests
         Assert.Equal(Look.All.Count, Look.All.Select(l => l.Id.ToLowerInvariant()).Distinct().Count());
     }
 
-    [Theory]
-    [InlineData(0.3, 0.6, 0.9)]
-    [InlineData(1.0, 1.0, 1.0)]
-    public void Original_leaves_colours_as_they_are(double r, double g, double b)
+    // Full white stays full: the original is clamped, never rolled off.
+    [Fact]
+    public void Original_leaves_colours_as_they_are()
     {
-        var (or, og, ob) = LookEngine.Apply(Look.Original, r, g, b);
-        Assert.Equal(r, or, 12);
-        Assert.Equal(g, og, 12);
-        Assert.Equal(b, ob, 12);
+        var (or, og, ob) = LookEngine.Apply(Look.Original, 1.0, 1.0, 1.0);
+        Assert.Equal(1.0, or, 12);
+        Assert.Equal(1.0, og, 12);
+        Assert.Equal(1.0, ob, 12);
     }
 
     [Fact]

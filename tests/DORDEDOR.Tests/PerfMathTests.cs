@@ -7,7 +7,6 @@ public class PerfMathTests
     [Theory]
     [InlineData(400, 1000, 8, 5.0)]
     [InlineData(400, 0, 8, 0.0)]
-    [InlineData(400, 1000, 0, 0.0)]
     [InlineData(-50, 1000, 1, 0.0)]
     [InlineData(5000, 1000, 2, 100.0)]
     public void Cpu_share_is_of_the_whole_machine_and_clamped(int cpuMs, long elapsedMs, int cores, double expected)

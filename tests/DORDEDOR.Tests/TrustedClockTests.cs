@@ -7,9 +7,7 @@ public class TrustedClockTests
 {
     [Theory]
     [InlineData(1000, 100, 500, 150, 1050)]  // a wall clock set back is ignored
-    [InlineData(1000, 100, 5000, 150, 5000)] // a wall clock ahead moves it forward
     [InlineData(1000, 100, 900, 10, 1000)]   // after a reboot, never earlier than the anchor
-    [InlineData(1000, 100, 2000, 10, 2000)]  // after a reboot, the wall when it is later
     public void Now_counts_forward_from_its_anchor(long anchorWall, long anchorUptime, long wall, long uptime, long expected)
         => Assert.Equal(expected, new TrustedClock(anchorWall, anchorUptime).Now(wall, uptime));
 

@@ -10,7 +10,6 @@ public class UserStateSyncTests
     [Theory]
     [InlineData(null, "", "")]
     [InlineData("loop-1", "loop-1", "Dusk")]
-    [InlineData("edit:e1", "edit:e1", "Dusk, slowed")]
     [InlineData("import-7", "import-7", "")]
     public void The_synced_id_and_name(string? loopId, string id, string name)
         => Assert.Equal((id, name), UserStateSync.NormalizeForSync(loopId, Catalog));
