@@ -50,7 +50,7 @@ public static class LookRenderer
         }
     }
 
-    /// <summary>The video's frame size and length, read from what <c>ffmpeg -i</c> prints.</summary>
+    /// <summary>The video's frame height and length, read from what <c>ffmpeg -i</c> prints.</summary>
     public static async Task<VideoProbe> ProbeAsync(string path)
     {
         var output = new StringBuilder();
@@ -69,12 +69,11 @@ public static class LookRenderer
         return option.Replace(@"\", @"\\").Replace("'", @"\'");
     }
 
-    /// <summary>The frame size and length in ffmpeg's description of its input; zero where absent.</summary>
+    /// <summary>The frame height and length in ffmpeg's description of its input; zero where absent.</summary>
     internal static VideoProbe ParseProbe(string output)
     {
         var size = SizePattern.Match(output);
         return new VideoProbe(
-            size.Success ? int.Parse(size.Groups[1].Value, CultureInfo.InvariantCulture) : 0,
             size.Success ? int.Parse(size.Groups[2].Value, CultureInfo.InvariantCulture) : 0,
             Clock(DurationPattern.Match(output)));
     }

@@ -40,7 +40,7 @@ public sealed class TrayManager : IDisposable
             Invoke = Raise,
             DockEdgeRequested = edge => DockEdgeRequested?.Invoke(edge),
         };
-        // The first commit ships no icon of its own, so the system's application icon stands in.
+        // The app bundles no icon file, so the tray shows the system's application icon.
         _icon = new System.Windows.Forms.NotifyIcon
         {
             Icon = System.Drawing.SystemIcons.Application,
