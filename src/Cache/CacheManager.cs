@@ -47,7 +47,7 @@ public class CacheManager
 
     public event Action? Changed;
 
-    private readonly ConcurrentDictionary<string, Task> _inFlightDownloads = new();
+    private readonly ConcurrentDictionary<string, Lazy<Task>> _inFlightDownloads = new();
 
     private CacheManager()
     {
@@ -357,18 +357,19 @@ public class CacheManager
     {
         // Single flight per video: several callers can reach for the same fetch within
         // moments of each other, and a second writer racing the first corrupts its
-        // stream. Later callers share the running download.
-        return _inFlightDownloads.GetOrAdd(loopId, id =>
-        {
-            var task = DownloadCoreAsync(id, originalFilename, version, directUrl, variant);
+        // stream. Later callers share the running download. GetOrAdd may build an entry for
+        // each racing caller but keeps one, and only the kept Lazy starts the download.
+        var entry = _inFlightDownloads.GetOrAdd(loopId, id =>
+            new Lazy<Task>(() => DownloadCoreAsync(id, originalFilename, version, directUrl, variant)));
+        var task = entry.Value;
 
-            // Runs on completion, fault or cancellation alike.
-            task.ContinueWith(
-                _ => _inFlightDownloads.TryRemove(id, out Task _),
-                TaskScheduler.Default);
+        // Runs on completion, fault or cancellation alike, and removes only this entry, never a
+        // later download's.
+        task.ContinueWith(
+            _ => _inFlightDownloads.TryRemove(new KeyValuePair<string, Lazy<Task>>(loopId, entry)),
+            TaskScheduler.Default);
 
-            return task;
-        });
+        return task;
     }
 
     private async Task DownloadCoreAsync(string loopId, string originalFilename, int version, string? directUrl, string? variant)
@@ -733,7 +734,11 @@ public class CacheManager
         try
         {
             string json = File.ReadAllText(_versionsFile);
-            var map = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, CacheEntry>>(json);
+            Dictionary<string, CacheEntry>? map = null;
+            // The old format's plain numbers don't read as entries, so that throw falls through to
+            // the migration below.
+            try { map = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, CacheEntry>>(json); }
+            catch (System.Text.Json.JsonException) { }
             if (map != null) return map;
 
             // Migrate old format (plain int map).

@@ -79,7 +79,9 @@ public static class EditStillCache
 
             // stderr is drained concurrently so ffmpeg cannot block on a full pipe before exiting.
             var stderr = proc.StandardError.ReadToEndAsync(cancellationToken);
-            await proc.WaitForExitAsync(cancellationToken);
+            // A cancelled wait ends ffmpeg too, so the finally below can delete its temp output.
+            try { await proc.WaitForExitAsync(cancellationToken); }
+            catch (OperationCanceledException) { try { proc.Kill(); proc.WaitForExit(); } catch { } throw; }
             await stderr;
 
             if (proc.ExitCode != 0 || !File.Exists(temp)) return;

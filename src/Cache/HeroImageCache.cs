@@ -82,8 +82,8 @@ public static class HeroImageCache
         var task = Pending.GetOrAdd(url, static u => DownloadAndCacheAsync(u));
         var result = await task;
         // Removed after completion so a failed (null) download is retried next time rather than
-        // remembered.
-        Pending.TryRemove(url, out _);
+        // remembered. Only this task's entry goes, never a later download's.
+        Pending.TryRemove(new KeyValuePair<string, Task<byte[]?>>(url, task));
         return result;
     }
 
