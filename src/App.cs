@@ -1041,7 +1041,9 @@ public partial class App : System.Windows.Application
             try
             {
                 var procs = Process.GetProcessesByName("explorer");
-                if (procs.Length > 0 && procs[0].Responding) break;
+                var ready = procs.Length > 0 && procs[0].Responding;
+                foreach (var p in procs) p.Dispose();
+                if (ready) break;
             }
             catch { }
         }

@@ -122,16 +122,21 @@ namespace DORDEDOR.Services
             PlaytimeFirestoreSync.RecordPlaySeconds(playSeconds);
         }
 
+        private static readonly object _instanceIdGate = new();
+
         private static string AppInstanceId
         {
             get
             {
                 // The id is generated once and persisted, so it stays the same across launches
-                // until preferences are cleared.
-                if (DORDEDOR.Auth.Preferences.Get("ga_app_instance_id") is { } v) return v;
-                v = Guid.NewGuid().ToString("N");
-                DORDEDOR.Auth.Preferences.Set("ga_app_instance_id", v);
-                return v;
+                // until preferences are cleared. The lock keeps concurrent first sends to one id.
+                lock (_instanceIdGate)
+                {
+                    if (DORDEDOR.Auth.Preferences.Get("ga_app_instance_id") is { } v) return v;
+                    v = Guid.NewGuid().ToString("N");
+                    DORDEDOR.Auth.Preferences.Set("ga_app_instance_id", v);
+                    return v;
+                }
             }
         }
 

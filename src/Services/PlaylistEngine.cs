@@ -109,6 +109,12 @@ namespace DORDEDOR.Services
                 var resumed = await TryPlayItemAsync(playlist.Items[_currentIndex]);
                 if (resumed)
                 {
+                    // Deactivate or ActivateAsync may have run while the play was in flight; the
+                    // resume then commits nothing over state it no longer owns.
+                    if (!ShouldCommitAdvance(ActivePlaylistId, playlist.Id, _currentIndex, playlist.Items.Count))
+                    {
+                        return true;
+                    }
                     NowPlaying = playlist.Items[_currentIndex];
                     Changed?.Invoke();
                     return true;

@@ -37,15 +37,24 @@ public static class PlaytimeFirestoreSync
                 // Day-keys use local time with the invariant culture, so they match the yyyy-MM-dd
                 // keys parsed back during pruning.
                 var today = DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-                // Prune fires once per local day, not per write: it costs a read and a rewrite.
-                if (ClaimPruneForToday(today))
+                // One write at a time on this device, so a prune's wholesale rewrite can't land
+                // over an increment made after its read.
+                await _writeGate.WaitAsync();
+                try
                 {
-                    await PruneAsync(uid, today, token);
+                    // Prune fires once per local day, not per write: it costs a read and a rewrite.
+                    if (ClaimPruneForToday(today))
+                    {
+                        await PruneAsync(uid, today, token);
+                    }
+                    // The prune runs first and is awaited, so its wholesale rewrite cannot drop the
+                    // increment made here. Another device writing at the same time is not covered.
+                    await IncrementAsync(uid, today, playSeconds, token);
                 }
-                // The prune runs first and is awaited, so its wholesale rewrite cannot drop the
-                // increment made here. This ordering only holds within one call; another device
-                // writing at the same time is not covered.
-                await IncrementAsync(uid, today, playSeconds, token);
+                finally
+                {
+                    _writeGate.Release();
+                }
             }
             catch (Exception ex)
             {
@@ -55,6 +64,7 @@ public static class PlaytimeFirestoreSync
     }
 
     private static readonly object _pruneGate = new();
+    private static readonly SemaphoreSlim _writeGate = new(1, 1);
 
     /// <summary>The once-per-day housekeeping gate: true the first time it's asked
     /// with a given local day-key. The claimed day-key is stored in Preferences, so

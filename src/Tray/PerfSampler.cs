@@ -159,7 +159,8 @@ public sealed class PerfSampler : IDisposable
     {
         // The current process is always included, so the sample covers the app even when no mpv is
         // running.
-        var owned = new List<Process> { Process.GetCurrentProcess() };
+        using var self = Process.GetCurrentProcess();
+        var owned = new List<Process> { self };
         owned.AddRange(mpvs);
 
         // CPU per process, normalised to the whole machine:

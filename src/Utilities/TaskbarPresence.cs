@@ -8,7 +8,8 @@ namespace DORDEDOR.Utilities;
 ///
 /// A hidden window gets ShowInTaskbar off and the WS_EX_TOOLWINDOW extended style, so it has
 /// neither a taskbar entry nor an alt-tab entry. Each window's original ShowInTaskbar and
-/// tool-window state is remembered on first use, so turning the preference off restores it.
+/// tool-window state is remembered on first use (the latter once it has a handle), so turning the
+/// preference off restores it.
 /// </summary>
 public static class TaskbarPresence
 {
@@ -68,14 +69,14 @@ public static class TaskbarPresence
             // Captured before ShowInTaskbar is changed below, so the stored value is the window's
             // own setting.
             window.SetValue(OriginalProperty, original);
-            // With no handle yet, the window is recorded as not a tool window, since its style
-            // cannot be read.
-            window.SetValue(OriginalToolWindowProperty, hwnd != IntPtr.Zero && (GetWindowLong(hwnd, GWL_EXSTYLE) & WS_EX_TOOLWINDOW) != 0);
         }
         // Hiding always wins; otherwise the window gets back whatever it had originally.
         window.ShowInTaskbar = !Hidden && original;
 
         if (hwnd == IntPtr.Zero) return;   // the style is applied by a later Apply, once the handle exists
+        // The tool-window state is recorded by the first Apply that has a handle to read it from.
+        if (window.GetValue(OriginalToolWindowProperty) is not bool)
+            window.SetValue(OriginalToolWindowProperty, (GetWindowLong(hwnd, GWL_EXSTYLE) & WS_EX_TOOLWINDOW) != 0);
         // Hidden, or originally a tool window: set WS_EX_TOOLWINDOW and drop WS_EX_APPWINDOW;
         // otherwise clear the tool-window bit.
         object? originalToolWindowObj = window.GetValue(OriginalToolWindowProperty);
