@@ -327,7 +327,12 @@ public sealed class DockAdjustFrame
             if (!_legacyPipeline) WatchForEarlyExit(_mpv, lookId, strength, speed);
         }
         catch (Exception ex)
-        { Console.Error.WriteLine("[DockAdjustFrame] mpv failed to start: " + ex.Message); }
+        {
+            Console.Error.WriteLine("[DockAdjustFrame] mpv failed to start: " + ex.Message);
+            // An unstarted process can't answer HasExited, so none is kept and the next Apply relaunches.
+            _mpv?.Dispose();
+            _mpv = null;
+        }
     }
 
     /// A gpu-next process that has already exited two seconds after launch switches

@@ -31,7 +31,7 @@ public sealed class DockPlaylistControls : Canvas
 
     public DockPlaylistControls()
     {
-        Width = 880; Height = 138; Background = Brushes.Transparent;
+        Width = 880; Height = 168; Background = Brushes.Transparent;
 
         _panel = new Border { Width = 810, Height = 82, CornerRadius = new CornerRadius(14),
             Background = Resource<Brush>("BvcBgPanelBrush") ?? new SolidColorBrush(Color.FromArgb(0xBD, 0x0A, 0x0F, 0x14)),
@@ -160,8 +160,9 @@ public sealed class DockPlaylistControls : Canvas
     {
         const double panelLeft = 35;
         const double carouselTop = 14, carouselHeight = 54;
-        // 14 + 54 + 26 puts the action row top at 94; it plus the 44px action height and the
-        // progress gap must stay inside the 138px canvas height.
+        // 14 + 54 + 26 puts the action row top at 94; it plus the 44px action height, the
+        // progress gap, the 3px bar and the caption (7 below it, about 15 tall) must stay inside
+        // the 168px canvas height.
         const double actionTop = carouselTop + carouselHeight + 26; // 94
         const double actionHeight = 44, action4Width = 169;
 

@@ -199,9 +199,9 @@ namespace DORDEDOR.Views
                     // Requests 1760 pixels, twice the 880 card width, so the art stays sharp on
                     // high-DPI displays.
                     var img = await HeroImageCache.GetAsync(loopToShow.HeroImageUrl, 1760);
-                    // The window may have switched playlists during the await; an image that
-                    // arrives late for an earlier playlist is dropped rather than shown.
-                    if (img != null && _playlistId == playlist.Id)
+                    // The window may have switched playlists or first items during the await; an
+                    // image that arrives late for an earlier one is dropped rather than shown.
+                    if (img != null && _playlistId == playlist.Id && _coverItem == item)
                         _cover.Source = img;
                 }
                 else if (item.Kind == "userVideo")
@@ -246,7 +246,7 @@ namespace DORDEDOR.Views
 
         private void Layout()
         {
-            var frame = DockPreviewLayout.HostBounds(SystemParameters.WorkArea, 138);
+            var frame = DockPreviewLayout.HostBounds(SystemParameters.WorkArea, _controls.Height);
             Left = frame.Left; Top = frame.Top; Width = frame.Width; Height = frame.Height;
             // Card + controls share the art's left inset so they read as one column.
             Canvas.SetLeft(_card, 80);

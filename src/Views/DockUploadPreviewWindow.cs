@@ -52,7 +52,7 @@ public sealed class DockUploadPreviewWindow : Window
         ResizeMode = ResizeMode.NoResize;
         Topmost = true;
         // The window appears without taking focus, and the extended style set below keeps later
-        // clicks from activating it either.
+        // clicks from activating it either; Open activates it so Escape reaches it.
         ShowActivated = false;
         WindowStartupLocation = WindowStartupLocation.Manual;
         Title = "DORDEDOR";
@@ -123,6 +123,8 @@ public sealed class DockUploadPreviewWindow : Window
         {
             Show();
         }
+        // A no-activate window gets no keys unless activated, and Escape is handled here.
+        Activate();
     }
 
     /// <summary>

@@ -63,6 +63,7 @@ namespace DORDEDOR.Views
         private bool _ready;
         private DispatcherTimer? _previewDebounce;
         private bool _saving;
+        private bool _closed;
 
         public LoopEdit? SavedEdit { get; private set; }
 
@@ -99,6 +100,7 @@ namespace DORDEDOR.Views
             // decrypted file is removed.
             _swatchWork?.Cancel();
             _previewDebounce?.Stop();
+            _closed = true;
             StopPreview();
         }
 
@@ -116,8 +118,9 @@ namespace DORDEDOR.Views
                     await CacheManager.Shared.DownloadAsync(_source.Id, _source.Name, _source.Version, _source.DownloadSourceUrl, res);
                 }
                 // mpv plays a decrypted temporary copy; StopPreview removes it when the window
-                // closes.
+                // closes, or here when the window closed while it was being made.
                 _previewSource = await CacheManager.Shared.DecryptForPlaybackAsync(_source.Id);
+                if (_closed) { StopPreview(); return; }
                 RestartPreview();
             }
             catch (Exception ex)
@@ -195,11 +198,12 @@ namespace DORDEDOR.Views
                 var previewPid = _preview.Id;
                 StartupDiagnostics.Trace($"[editor] mpv started pid={previewPid} lut={_previewLutPath != null} look={_lookId} strength={_strength:0.##}");
                 _preview.EnableRaisingEvents = true;
-                _preview.Exited += (_, _) =>
+                _preview.Exited += (sender, _) =>
                 {
                     // Exited fires on a pool thread, maybe after disposal, so reading ExitCode can
-                    // throw; the trace is allowed to fail silently.
-                    try { StartupDiagnostics.Trace($"[editor] mpv pid={previewPid} EXITED code={_preview?.ExitCode}"); }
+                    // throw; the trace is allowed to fail silently. The sender is the process that
+                    // exited, whatever _preview holds by then.
+                    try { StartupDiagnostics.Trace($"[editor] mpv pid={previewPid} EXITED code={(sender as Process)?.ExitCode}"); }
                     catch { }
                 };
                 PreviewPlaceholder.Visibility = Visibility.Collapsed;
