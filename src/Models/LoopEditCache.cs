@@ -132,8 +132,9 @@ public class LoopEditLibrary
         }
         foreach (var id in removed)
             try { File.Delete(EncPath(id)); } catch { }
-        // Runs after the swap so covers are pruned against the same set the index now holds.
-        EditStillCache.PruneToLiveEdits(fresh.Keys.ToList());
+        // Runs after the swap, against the index as it now stands (read under the lock), so a
+        // create or delete that lands meanwhile is counted.
+        EditStillCache.PruneToLiveEdits(Edits.Select(e => e.Id).ToList());
 
         SaveIndex();
         Changed?.Invoke();

@@ -94,14 +94,14 @@ public class PlaylistLibrary
         try
         {
             // A missing, unreadable or malformed file leaves the list empty; the next Save then
-            // overwrites that file.
+            // overwrites that file, so a file that fails to load is first kept aside as .bad.
             if (!File.Exists(_file)) return;
             var loaded = JsonSerializer.Deserialize<List<Playlist>>(File.ReadAllText(_file));
             if (loaded is not null) _playlists = loaded;
         }
         catch
         {
-            // Corrupt file — ignore
+            try { File.Copy(_file, _file + ".bad", true); } catch { }
         }
     }
 }

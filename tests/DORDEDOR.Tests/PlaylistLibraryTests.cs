@@ -52,11 +52,17 @@ public class PlaylistLibraryTests
     }
 
     [Fact]
-    public void A_corrupt_file_loads_as_an_empty_library()
+    public void A_corrupt_file_loads_as_an_empty_library_and_is_kept_aside_before_the_next_save()
     {
         PlaylistLibrary.Shared.Save();
         File.WriteAllText(File_, "{ not a list");
-        try { Assert.Empty(Reloaded().Playlists); }
+        try
+        {
+            var reloaded = Reloaded();
+            Assert.Empty(reloaded.Playlists);
+            reloaded.Create("After");
+            Assert.Equal("{ not a list", File.ReadAllText(File_ + ".bad"));
+        }
         finally { PlaylistLibrary.Shared.Save(); }
     }
 }
