@@ -81,7 +81,7 @@ public static class EditStillCache
             var stderr = proc.StandardError.ReadToEndAsync(cancellationToken);
             // A cancelled wait ends ffmpeg too, so the finally below can delete its temp output.
             try { await proc.WaitForExitAsync(cancellationToken); }
-            catch (OperationCanceledException) { try { proc.Kill(); proc.WaitForExit(); } catch { } throw; }
+            catch (OperationCanceledException) { try { proc.Kill(); proc.WaitForExit(1500); } catch { } throw; }
             await stderr;
 
             if (proc.ExitCode != 0 || !File.Exists(temp)) return;
