@@ -32,6 +32,7 @@ namespace DORDEDOR.Views
         private readonly DockPlaylistControls _controls = new DockPlaylistControls();
         private string _playlistId;
         private bool _prefetching;
+        private int _playRequest;
         private PlaylistItemRef _coverItem;
 
         public event Action<Playlist> EditRequestedFor;
@@ -287,6 +288,8 @@ namespace DORDEDOR.Views
         {
             var playlist = Current();
             if (playlist == null) return;
+            // Each press, a stop included, supersedes a play still downloading its clips.
+            var request = ++_playRequest;
 
             if (PlaylistEngine.Shared.ActivePlaylistId == playlist.Id)
             {
@@ -307,6 +310,8 @@ namespace DORDEDOR.Views
                 // Clips are downloaded before activation so the engine starts with local files; a
                 // failed download is logged inside PrefetchAsync and activation still goes ahead.
                 await PrefetchAsync(playlist);
+                // A later press or a delete made during the downloads wins over this play.
+                if (request != _playRequest || PlaylistLibrary.Shared.ById(playlist.Id) == null) return;
                 await PlaylistEngine.Shared.ActivateAsync(playlist);
             }
             catch (Exception ex)
