@@ -252,8 +252,9 @@ public partial class App : System.Windows.Application
         {
             var loop = LoopCatalog.Shared.Loops.FirstOrDefault(l => l.Id == loopId);
             // A loop id missing from the catalog, such as an import or edit, gets no analytics, no
-            // breadcrumb and no play record from this handler.
-            if (loop == null) return;
+            // breadcrumb and no play record from this handler; the loop it replaced on the display
+            // stops counting play time.
+            if (loop == null) { AnalyticsService.LoopStoppedOnDisplay(deviceId, "replaced"); return; }
             // Which display this play actually put on screen.
             var displays = DisplayInfo.Enumerate();
             var display = displays.FirstOrDefault(d => d.DeviceId == deviceId);
