@@ -1165,7 +1165,7 @@ public partial class App : System.Windows.Application
         LogCrash("UnobservedTask", e.Exception);
         // The aggregate's first inner exception is reported when there is one, and the aggregate
         // itself otherwise.
-        CrashReporter.Capture(e.Exception.InnerException ?? (Exception)e.Exception);
+        CrashReporter.Capture(e.Exception.InnerException ?? e.Exception);
         e.SetObserved();
     }
 
