@@ -419,11 +419,11 @@ public class CacheManager
 
         for (int attempt = 1; attempt <= MaxDownloadAttempts; attempt++)
         {
-            Uri decodedDownloadUrl;
+            Uri downloadUrl;
             try
             {
                 string wanted = source.Variant;
-                decodedDownloadUrl = await source.ResolveAsync();
+                downloadUrl = await source.ResolveAsync();
 
                 // The source fell back to another variant: the partial body belongs to the
                 // old one, so the resume that follows must restart, not append.
@@ -457,7 +457,7 @@ public class CacheManager
 
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Get, decodedDownloadUrl);
+                using var req = new HttpRequestMessage(HttpMethod.Get, downloadUrl);
                 if (resumeFrom > 0)
                 {
                     // If the partial file's ETag no longer matches the blob, the server will
