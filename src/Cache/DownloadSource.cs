@@ -16,10 +16,10 @@ internal sealed class DownloadSource
     private readonly TimeSpan _fallbackAfter;
 
     public DownloadSource(
-        string permanentUrl, string? variant, Func<string, Task<Uri>>? token, TimeSpan? fallbackAfter = null)
+        string permanentUrl, string? variant, Func<string, Task<Uri>>? fetchToken, TimeSpan? fallbackAfter = null)
     {
         _permanentUrl = permanentUrl;
-        _fetchToken = token;
+        _fetchToken = fetchToken;
         // By default the token mint gets 15 s before the permanent URL is used instead.
         _fallbackAfter = fallbackAfter ?? TimeSpan.FromSeconds(15);
         Variant = variant;
