@@ -51,7 +51,7 @@ public static class EditStillCache
             // Only the first frame's width is read; a missing or undecodable file counts as not
             // hero quality.
             var frame = BitmapDecoder.Create(fs, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
-            return ((BitmapSource)frame).PixelWidth >= MinHeroWidth;
+            return frame.PixelWidth >= MinHeroWidth;
         }
         catch { return false; }
     }
