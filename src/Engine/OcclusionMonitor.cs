@@ -136,10 +136,7 @@ public sealed class OcclusionMonitor
 
     // the desktop layer (Progman/WorkerW) — never user content — excluded by class
     private static bool IsShellClass(nint hwnd)
-    {
-        var cls = ClassNameOf(hwnd);
-        return cls is "Progman" or "WorkerW";
-    }
+        => ClassNameOf(hwnd) is "Progman" or "WorkerW";
 
     // our own windows are not the user's content
     private static bool IsOwnProcess(nint hwnd)
@@ -336,8 +333,7 @@ public sealed class OcclusionMonitor
         if (!geometryMissed && !diag) return covered;
 
         // A non-zero HRESULT is stored as -1, which Format shows as "?".
-        var q = SHQueryUserNotificationState(out var qs) == 0 ? qs : -1;
-        quns = q;
+        quns = SHQueryUserNotificationState(out var qs) == 0 ? qs : -1;
 
         var fg = GetForegroundWindow();
         // 0 / shell = desktop owns the foreground (still on the wallpaper) → never count
@@ -352,7 +348,7 @@ public sealed class OcclusionMonitor
         // Only displays that geometry left uncovered can gain a "fullscreen" entry, because TryAdd
         // never replaces a "window" entry. If GetWindowRect on the foreground window fails, the
         // display stays uncovered.
-        if (geometryMissed && q is QUNS_BUSY or QUNS_RUNNING_D3D_FULL_SCREEN or QUNS_PRESENTATION_MODE
+        if (geometryMissed && quns is QUNS_BUSY or QUNS_RUNNING_D3D_FULL_SCREEN or QUNS_PRESENTATION_MODE
             && !fgShell && !fgOwn && GetWindowRect(fg, out var fullRect))
         {
             foreach (var display in displays)
