@@ -4,26 +4,25 @@ using System.Collections.Generic;
 namespace DORDEDOR.Engine;
 
 /// <summary>
-/// How the shared <see cref="Services.ScreenStallWatchdog"/> tick should react for one adapter pair.
-/// Pure (no Win32 / MCC / WPF) so the verdict logic is unit-testable in isolation.
+/// How the engine's stall watchdog tick should react for one display's sample pair.
+/// Pure (no Win32 / mpv / WPF) so the verdict logic is unit-testable in isolation.
 /// </summary>
-/// <param name="IsStall">true = the reconnect label must switch to the stalled message; false = revert to normal.</param>
-/// <param name="AllowRestart">Only meaningful when IsStall = true. true = issue an MCC stop/un/restart pair (and bump the
-/// hourly budget); false = budget exhausted, surface the stalled label only — no MCC restart.</param>
+/// <param name="IsStall">true = the player stands still; false = it moved, or a sample is missing.</param>
+/// <param name="AllowRestart">Only meaningful when IsStall = true. true = restart the player (and bump the
+/// hourly budget); false = budget exhausted, report the stall only — no restart.</param>
 public readonly record struct StallVerdict(bool IsStall, bool AllowRestart);
 
 /// <summary>
-/// Pure stall-detection state machine owning <see cref="Services.ScreenStallWatchdog"/>'s only stateful
-/// concern: the per-device hourly budget. The DXGI sample + identical-verdict streak the watchdog keeps stay
-/// in the service (they're driven by async I/O we don't want to inject into a pure class).
+/// Pure stall-detection state machine owning the engine's stall watchdog's only stateful
+/// concern: the per-device hourly budget. The time-pos samples the watchdog keeps stay
+/// in the engine (they're driven by async I/O we don't want to inject into a pure class).
 ///
-/// Lifted out so the 3-in-an-hour rolling-window math is testable without the real screen-capture adapter
-/// + Win32 window-find + MCC-process side effects the watchdog otherwise drags in.
+/// Lifted out so the 3-in-an-hour rolling-window math is testable without the mpv pipe
+/// + player-process side effects the watchdog otherwise drags in.
 /// </summary>
 /// <remarks>
-/// Heuristic, not trail/screen phase identification — replays move/rotate the grid, so no single
-/// fake's layout region is stable across a screen. Two identical DXGI samples ~5s apart on a non-loading
-/// screen is still durable enough to indicate stall (legit loading would flip between samples long before).
+/// Heuristic: two identical time-pos samples ~5s apart on a player that is not held paused are
+/// durable enough to indicate a stall (a playing loop would move between samples long before).
 /// </remarks>
 public sealed class StallDetector
 {
@@ -35,7 +34,7 @@ public sealed class StallDetector
     private const long RecoveryWindowMs = 3600000L;
     /// <summary>
     /// At most three restarts are granted in any rolling hour; a fourth stall inside that hour gets
-    /// the stalled label without a restart.
+    /// reported without a restart.
     /// </summary>
     private const int MaxRecoveriesPerWindow = 3;
 
@@ -47,18 +46,18 @@ public sealed class StallDetector
         new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Evaluate one sample-pair verdict against the per-device hourly budget. Only call once the streak
-    /// of identical samples has already crossed the watchdog's threshold — this class doesn't track that.
+    /// Evaluate one sample-pair verdict against the per-device hourly budget. One identical pair is a
+    /// stall — this class keeps no streak of identical samples.
     /// </summary>
     /// <param name="deviceId">Caller's logical device id (e.g. "MATRIX", "SECONDARY") — the budget key.</param>
-    /// <param name="t1">Older sample seconds, or null when capture is unavailable.</param>
-    /// <param name="t2">Newer sample seconds, or null when capture is unavailable.</param>
+    /// <param name="t1">Older sample seconds, or null when the player can't say.</param>
+    /// <param name="t2">Newer sample seconds, or null when the player can't say.</param>
     /// <param name="nowMs">Caller's monotonic ms-since-launch clock — drives the rolling 1h window.</param>
     /// <returns>Verdict; AllowRestart=true records a recovery against the device's budget.</returns>
     public StallVerdict Evaluate(string deviceId, double? t1, double? t2, long nowMs)
     {
-        // A missing sample on either side is never a stall, so an unavailable capture can't spend
-        // budget. Unequal values mean the screen moved.
+        // A missing sample on either side is never a stall, so an unavailable sample can't spend
+        // budget. Unequal values mean the player moved.
         if (t1 == null || t2 == null || t1.Value != t2.Value)
             return new StallVerdict { IsStall = false, AllowRestart = false };
 
