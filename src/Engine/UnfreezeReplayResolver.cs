@@ -20,10 +20,10 @@ public static class UnfreezeReplayResolver
     private const string EditPrefix = "edit:";
 
     /// <summary>
-    /// Pick the correct engine-replay id for unfreeze. Pure so unit tests don't need WPF/MainViewModel.
+    /// Pick the correct engine-replay id for unfreeze. Pure so unit tests don't need WPF or the engine.
     ///
     /// PLAYLIST active    → replay playlist current item (may itself be "edit:&lt;guid&gt;").
-    /// EDIT / NO PLAYLIST → if displayedEdit non-empty → engine.CurrentEngine ("edit:&lt;displayedEdit&gt;").
+    /// EDIT / NO PLAYLIST → if displayEditId non-empty → the displayed edit's engine id ("edit:&lt;displayEditId&gt;").
     /// ELSE               → persisted assignment id already supplied as <c>persistedAssignmentId</c> by the caller.
     /// </summary>
     public static ReplayChoice Resolve(
@@ -58,7 +58,7 @@ public static class UnfreezeReplayResolver
     /// </summary>
     private static ReplayChoice Split(string engineId, ReplaySource source)
     {
-        // "edit:<guid>" → strip the prefix so MainViewModel can compare against Edit.Id directly.
+        // "edit:<guid>" → strip the prefix so a caller can compare against LoopEdit.Id directly.
         // Also return the full id as LoopOrItemId for any loop-id match in playlist items (synthetic "edit:" id).
         if (engineId.StartsWith(EditPrefix, StringComparison.Ordinal))
         {
