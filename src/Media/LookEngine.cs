@@ -17,7 +17,7 @@ public static class LookEngine
     private const double Knee = 0.9; // highlight knee
 
     /// <summary>
-    /// Matches the default size used by BakeCube and ToCubeFile.
+    /// The default size of BakeCube and ToCubeFile.
     /// </summary>
     public const int CubeSize = 48;
 
@@ -108,7 +108,7 @@ public static class LookEngine
     /// size^3 .cube LUT: the look's transform over an RGB ramp at the given
     /// strength, red varying fastest, computed with <see cref="Apply"/>.
     /// </summary>
-    public static float[] BakeCube(Look look, double strength, int size = 48)
+    public static float[] BakeCube(Look look, double strength, int size = CubeSize)
     {
         var lut = new float[size * size * size * 3];
         // Grid steps of 1/(size-1) make the ramp hit 0 and 1 exactly. A size of 1 divides by zero
@@ -136,7 +136,7 @@ public static class LookEngine
     }
 
     /// <summary>Render <see cref="BakeCube"/> as standard .cube text.</summary>
-    public static string ToCubeFile(Look look, double strength, int size = 48)
+    public static string ToCubeFile(Look look, double strength, int size = CubeSize)
     {
         var lut = BakeCube(look, strength, size);
         var sb = new System.Text.StringBuilder();
