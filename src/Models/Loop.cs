@@ -26,12 +26,12 @@ namespace DORDEDOR.Models
         public string? VariantForLargestDisplay(int maxDisplayPixelHeight)
         {
             if (VideoUrls == null) return null;
-            string b =
+            string variant =
                 maxDisplayPixelHeight <= 1080 ? "1080" :
                 maxDisplayPixelHeight <= 1440 ? "1440" : null;
             // The chosen rung must also be present in the map. For example, a height of 1200 picks
             // "1440", but a map holding only "1080" yields null.
-            return b != null && VideoUrls.ContainsKey(b) ? b : null;
+            return variant != null && VideoUrls.ContainsKey(variant) ? variant : null;
         }
     }
 }

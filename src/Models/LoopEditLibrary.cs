@@ -325,8 +325,8 @@ public class LoopEditLibrary
         if (!File.Exists(enc)) throw new FileNotFoundException("Edit not materialized: " + editId);
         // Eight hex characters let concurrent players decrypt the same edit without sharing a
         // file.
-        var ns = Guid.NewGuid().ToString("N")[..8];
-        var tmp = Path.Combine(_tmpDir, $"edit-{editId}-{ns}.mp4");
+        var suffix = Guid.NewGuid().ToString("N")[..8];
+        var tmp = Path.Combine(_tmpDir, $"edit-{editId}-{suffix}.mp4");
         try { Crypto.DecryptFileChunked(enc, tmp, DerivedKey()); }
         catch { try { File.Delete(tmp); } catch { } throw; }
         return tmp;
