@@ -11,7 +11,7 @@ using DORDEDOR.Utilities;
 
 namespace DORDEDOR.Services;
 
-/// <summary>Client-side entitlement state (macOS EntitlementManager.swift).</summary>
+/// <summary>Client-side entitlement state.</summary>
 public sealed class EntitlementManager
 {
     private static readonly TimeSpan AutoRefreshInterval = TimeSpan.FromHours(24);
@@ -168,7 +168,7 @@ public sealed class EntitlementManager
         RecomputeGraceState();
     }
 
-    // MARK: - User attribution (macOS PR #6)
+    // MARK: - User attribution
     //
     // HasActiveSubscription gates feature access, so applying another account's
     // flag would grant or deny entitlement off the wrong account. BelongsToCurrentUser
@@ -525,7 +525,7 @@ public sealed class EntitlementManager
             throw new InvalidDataException(
                 $"Entitlement payload is for a different account (got uid {decoded.UserId})");
 
-        // Per-user anti-replay (macOS PR #6). A per-user record — never one
+        // Per-user anti-replay. A per-user record — never one
         // global counter, which would cross-poison A→B→A sign-outs.
         var userId = decoded.UserId ?? "";
         var metaMap = LoadMetaMap();
@@ -617,7 +617,7 @@ public sealed class EntitlementManager
         File.WriteAllBytes(CachePath, encrypted);
     }
 
-    // MARK: - Per-user anti-replay meta (macOS PR #6)
+    // MARK: - Per-user anti-replay meta
 
     private static Dictionary<string, TrustMeta> LoadMetaMap()
     {
