@@ -105,12 +105,12 @@ public static class NoticesService
             if (dispatcher is null) return;                                   // headless / no UI
 
             // Show on the UI thread.
-            dispatcher.BeginInvoke((System.Action)(() =>
+            dispatcher.BeginInvoke(() =>
             {
                 // Shown one after another in file order inside a single dispatched callback.
                 foreach (var n in pending)
                     ShowNotice(n);
-            }));
+            });
         }
         catch
         {
