@@ -29,14 +29,14 @@ public static class ResolutionUpgrade
             // one it plays on.
             var maxDisplayHeight = DisplayInfo.MaxPixelHeight();
             // Displays grouped by the loop each one is playing.
-            var targetDisplayId = DisplayInfo.Enumerate()
+            var displaysByLoop = DisplayInfo.Enumerate()
                 .Select(d => (deviceId: d.DeviceId, loopId: App.Engine.GetLoopIdForDisplay(d.DeviceId)))
                 .Where(x => !string.IsNullOrEmpty(x.loopId))
                 .GroupBy(x => x.loopId!);
 
             // One fetch per loop; every display playing that loop is repointed from the same
             // decrypted copy.
-            foreach (var group in targetDisplayId)
+            foreach (var group in displaysByLoop)
             {
                 // Edit pipeline outputs live in the loop library but are not catalog
                 // entries and have no wallpaper.json to re-fetch.
