@@ -37,7 +37,7 @@ namespace DORDEDOR.Services
 
         /// <summary>How many displays are currently playing; 0 when nothing is
         /// playing. Seam so tests can stub the gate without the engine.
-        /// Production calls through to DisplayEngine.PlayingDisplayCount.</summary>
+        /// Production calls through to WallpaperEngine.PlayingDisplayCount.</summary>
         public static Func<int> RenderingDisplayCount { get; set; } =
             () => App.Engine.PlayingDisplayCount;
 
