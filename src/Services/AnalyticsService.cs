@@ -156,7 +156,7 @@ namespace DORDEDOR.Services
         public static void FirstOpenIfNeeded()
         {
             if (!ClaimFirstOpen(DORDEDOR.Auth.Preferences.Get, DORDEDOR.Auth.Preferences.Set)) return;
-            var version = DORDEDOR.Services.CloudFunctions.AppVersionInfo().Item1;
+            var version = CloudFunctions.AppVersionInfo().version;
             SendWithParams("dordedor_first_open", new Dictionary<string, object> { ["app_version"] = version });
         }
 
@@ -386,9 +386,9 @@ namespace DORDEDOR.Services
                     parameters["platform"] = "windows";
                     // Subscription state is read when the task runs, not when the event was
                     // raised.
-                    var paying = DORDEDOR.Services.EntitlementManager.Shared.IsPayingSubscriber;
-                    var trial = DORDEDOR.Services.EntitlementManager.Shared.IsTrialActive;
-                    var version = DORDEDOR.Services.CloudFunctions.AppVersionInfo().Item1;
+                    var paying = EntitlementManager.Shared.IsPayingSubscriber;
+                    var trial = EntitlementManager.Shared.IsTrialActive;
+                    var version = CloudFunctions.AppVersionInfo().version;
                     var userProps = new Dictionary<string, object>
                     {
                         ["product"] = new { value = "dordedor" },
