@@ -79,12 +79,11 @@ public static class TaskbarPresence
             window.SetValue(OriginalToolWindowProperty, (GetWindowLong(hwnd, GWL_EXSTYLE) & WS_EX_TOOLWINDOW) != 0);
         // Hidden, or originally a tool window: set WS_EX_TOOLWINDOW and drop WS_EX_APPWINDOW;
         // otherwise clear the tool-window bit.
-        object? originalToolWindowObj = window.GetValue(OriginalToolWindowProperty);
-        bool originalToolWindow = originalToolWindowObj is bool t && t;
+        bool originalToolWindow = window.GetValue(OriginalToolWindowProperty) is bool t && t;
         int style = GetWindowLong(hwnd, GWL_EXSTYLE);
         int updated = Hidden || originalToolWindow
-            ? (style | WS_EX_TOOLWINDOW) & ~0x40000
-            : style & ~0x80;
+            ? (style | WS_EX_TOOLWINDOW) & ~WS_EX_APPWINDOW
+            : style & ~WS_EX_TOOLWINDOW;
 
         // Written only on a real change, so a window whose style already matches sees no extra
         // style change.
