@@ -23,7 +23,7 @@ public static class TaskbarPresence
     /// A nullable bool whose default is null, so "never recorded" can be told apart from a recorded
     /// false.
     /// </summary>
-    private static readonly DependencyProperty OriginalProperty = DependencyProperty.RegisterAttached(
+    private static readonly DependencyProperty OriginalShowInTaskbarProperty = DependencyProperty.RegisterAttached(
         "OriginalShowInTaskbar", typeof(bool?), typeof(Window), new PropertyMetadata(null));
     private static readonly DependencyProperty OriginalToolWindowProperty = DependencyProperty.RegisterAttached(
         "OriginalToolWindow", typeof(bool?), typeof(Window), new PropertyMetadata(null));
@@ -59,7 +59,7 @@ public static class TaskbarPresence
         var hwnd = new WindowInteropHelper(window).Handle;
 
         bool original;
-        if (window.GetValue(OriginalProperty) is bool saved)
+        if (window.GetValue(OriginalShowInTaskbarProperty) is bool saved)
         {
             original = saved;
         }
@@ -68,7 +68,7 @@ public static class TaskbarPresence
             original = window.ShowInTaskbar;
             // Captured before ShowInTaskbar is changed below, so the stored value is the window's
             // own setting.
-            window.SetValue(OriginalProperty, original);
+            window.SetValue(OriginalShowInTaskbarProperty, original);
         }
         // Hiding always wins; otherwise the window gets back whatever it had originally.
         window.ShowInTaskbar = !Hidden && original;
