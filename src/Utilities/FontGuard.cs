@@ -41,7 +41,6 @@ public static class FontGuard
     {
         int replaced = 0;
 
-        // Snapshot keys first — the loop below assigns through the indexer.
         var keys = new List<object>();
         // Keys are copied first because the loop below writes through the indexer.
         foreach (var k in dict.Keys) keys.Add(k);
