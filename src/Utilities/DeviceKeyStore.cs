@@ -13,7 +13,7 @@ public sealed class DeviceKeyUnavailableException : Exception
 }
 
 /// <summary>
-/// The persistence core of <see cref="DeviceKey"/>, parameterized on the protection scheme so it can be tested without DPAPI.
+/// The persistence core of <see cref="DeviceHelper"/>, parameterized on the protection scheme so it can be tested without DPAPI.
 /// </summary>
 public sealed class DeviceKeyStore
 {
