@@ -193,7 +193,7 @@ public sealed class PerfSampler : IDisposable
         // GPU, one pass over the GPU Engine category: decode-pipeline and graphics engine types
         // are kept apart rather than merged into one max.
         var readings = ReadGpuCounters();
-        double videoDecode = 0, graphics = 0, videoDecodeAny = 0;
+        double videoDecode = 0, graphics = 0, machineGpu = 0;
         bool perApp = false;
         if (readings != null)
         {
@@ -204,12 +204,12 @@ public sealed class PerfSampler : IDisposable
             (videoDecode, graphics) = PerfMath.GpuUtilizationSplit(readings, scope);
             // The machine GPU figure is the system-wide busiest engine type, whatever the scope
             // chosen above.
-            videoDecodeAny = PerfMath.GpuUtilization(readings, null);
+            machineGpu = PerfMath.GpuUtilization(readings, null);
         }
 
         return new AppPerfSample(
             Math.Clamp(cpuSum, 0, 100), memSum, videoDecode, graphics, perApp, mpvs.Count,
-            SampleMachineCpu(), videoDecodeAny);
+            SampleMachineCpu(), machineGpu);
     }
 
     /// <summary>
