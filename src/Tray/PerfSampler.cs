@@ -115,7 +115,7 @@ public static class PerfMath
     /// </summary>
     public static string FormatMemory(long bytes)
     {
-        // Binary GB: 107,374,182 bytes is 0.10 GB and prints "0.1 GB"; 50 MB prints "0.05 GB".
+        // Binary GB: 107,374,183 bytes is 0.10 GB and prints "0.1 GB"; 50 MB prints "0.05 GB".
         double gb = bytes / 1_073_741_824.0;
         string f = gb < 0.1 ? "F2" : "F1";
         return gb.ToString(f, System.Globalization.CultureInfo.InvariantCulture) + " GB";
