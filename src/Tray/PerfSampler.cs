@@ -115,7 +115,7 @@ public static class PerfMath
     /// </summary>
     public static string FormatMemory(long bytes)
     {
-        // Binary GB: 107,374,182 bytes is 0.10 GB and prints "0.1 GB"; 50 MB prints "0.05 GB".
+        // Binary GB: 107,374,183 bytes is 0.10 GB and prints "0.1 GB"; 50 MB prints "0.05 GB".
         double gb = bytes / 1_073_741_824.0;
         string f = gb < 0.1 ? "F2" : "F1";
         return gb.ToString(f, System.Globalization.CultureInfo.InvariantCulture) + " GB";
@@ -193,7 +193,7 @@ public sealed class PerfSampler : IDisposable
         // GPU, one pass over the GPU Engine category: decode-pipeline and graphics engine types
         // are kept apart rather than merged into one max.
         var readings = ReadGpuCounters();
-        double videoDecode = 0, graphics = 0, videoDecodeAny = 0;
+        double videoDecode = 0, graphics = 0, machineGpu = 0;
         bool perApp = false;
         if (readings != null)
         {
@@ -204,12 +204,12 @@ public sealed class PerfSampler : IDisposable
             (videoDecode, graphics) = PerfMath.GpuUtilizationSplit(readings, scope);
             // The machine GPU figure is the system-wide busiest engine type, whatever the scope
             // chosen above.
-            videoDecodeAny = PerfMath.GpuUtilization(readings, null);
+            machineGpu = PerfMath.GpuUtilization(readings, null);
         }
 
         return new AppPerfSample(
             Math.Clamp(cpuSum, 0, 100), memSum, videoDecode, graphics, perApp, mpvs.Count,
-            SampleMachineCpu(), videoDecodeAny);
+            SampleMachineCpu(), machineGpu);
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ public static class TaskbarPresence
     /// A nullable bool whose default is null, so "never recorded" can be told apart from a recorded
     /// false.
     /// </summary>
-    private static readonly DependencyProperty OriginalProperty = DependencyProperty.RegisterAttached(
+    private static readonly DependencyProperty OriginalShowInTaskbarProperty = DependencyProperty.RegisterAttached(
         "OriginalShowInTaskbar", typeof(bool?), typeof(Window), new PropertyMetadata(null));
     private static readonly DependencyProperty OriginalToolWindowProperty = DependencyProperty.RegisterAttached(
         "OriginalToolWindow", typeof(bool?), typeof(Window), new PropertyMetadata(null));
@@ -59,7 +59,7 @@ public static class TaskbarPresence
         var hwnd = new WindowInteropHelper(window).Handle;
 
         bool original;
-        if (window.GetValue(OriginalProperty) is bool saved)
+        if (window.GetValue(OriginalShowInTaskbarProperty) is bool saved)
         {
             original = saved;
         }
@@ -68,7 +68,7 @@ public static class TaskbarPresence
             original = window.ShowInTaskbar;
             // Captured before ShowInTaskbar is changed below, so the stored value is the window's
             // own setting.
-            window.SetValue(OriginalProperty, original);
+            window.SetValue(OriginalShowInTaskbarProperty, original);
         }
         // Hiding always wins; otherwise the window gets back whatever it had originally.
         window.ShowInTaskbar = !Hidden && original;
@@ -79,12 +79,11 @@ public static class TaskbarPresence
             window.SetValue(OriginalToolWindowProperty, (GetWindowLong(hwnd, GWL_EXSTYLE) & WS_EX_TOOLWINDOW) != 0);
         // Hidden, or originally a tool window: set WS_EX_TOOLWINDOW and drop WS_EX_APPWINDOW;
         // otherwise clear the tool-window bit.
-        object? originalToolWindowObj = window.GetValue(OriginalToolWindowProperty);
-        bool originalToolWindow = originalToolWindowObj is bool t && t;
+        bool originalToolWindow = window.GetValue(OriginalToolWindowProperty) is bool t && t;
         int style = GetWindowLong(hwnd, GWL_EXSTYLE);
         int updated = Hidden || originalToolWindow
-            ? (style | WS_EX_TOOLWINDOW) & ~0x40000
-            : style & ~0x80;
+            ? (style | WS_EX_TOOLWINDOW) & ~WS_EX_APPWINDOW
+            : style & ~WS_EX_TOOLWINDOW;
 
         // Written only on a real change, so a window whose style already matches sees no extra
         // style change.
