@@ -187,9 +187,9 @@ namespace DORDEDOR.Views
                 Loop loopToShow = null;
                 // Loops and edits use the source loop's hero image; user videos fall back to their
                 // local thumbnail.
-                if (item.Kind == "loop")
+                if (item.Kind == PlaylistItemRef.KindLoop)
                     loopToShow = LoopCatalog.Shared.LoopById(item.Id);
-                else if (item.Kind == "edit")
+                else if (item.Kind == PlaylistItemRef.KindEdit)
                 {
                     var e = LoopEditLibrary.Shared.ById(item.Id);
                     loopToShow = e != null ? LoopCatalog.Shared.LoopById(e.SourceLoopId) : null;
@@ -205,7 +205,7 @@ namespace DORDEDOR.Views
                     if (img != null && _playlistId == playlist.Id && _coverItem == item)
                         _cover.Source = img;
                 }
-                else if (item.Kind == "userVideo")
+                else if (item.Kind == PlaylistItemRef.KindUserVideo)
                 {
                     var v = UserVideoLibrary.Shared.Videos.FirstOrDefault(x => x.Id == item.Id);
                     if (v != null && v.ThumbnailPath != null && System.IO.File.Exists(v.ThumbnailPath))

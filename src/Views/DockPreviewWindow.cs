@@ -554,7 +554,7 @@ public sealed class DockPreviewWindow : Window {
     if (_loop is not { } loop) return;
     _displays.Close();  // one popover at a time
     var playlists = PlaylistLibrary.Shared.Playlists;
-    var rows = DockPlaylistRows.Build(playlists, new PlaylistItemRef("loop", loop.Id));
+    var rows = DockPlaylistRows.Build(playlists, new PlaylistItemRef(PlaylistItemRef.KindLoop, loop.Id));
     _playlists.Open(rows);
     PlacePopover(_playlists, DockPreviewCircle.Playlist, rows.Count);
   }
@@ -622,7 +622,7 @@ public sealed class DockPreviewWindow : Window {
     var playlist = PlaylistLibrary.Shared.ById(playlistId);
     if (playlist == null) return;
     // Remove if present, else append.
-    var itemRef = new PlaylistItemRef("loop", loop.Id);
+    var itemRef = new PlaylistItemRef(PlaylistItemRef.KindLoop, loop.Id);
     // Remove returns false when the item was absent, so a single call decides between removing and
     // appending.
     if (!playlist.Items.Remove(itemRef)) playlist.Items.Add(itemRef);

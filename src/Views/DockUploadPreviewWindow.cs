@@ -395,7 +395,7 @@ public sealed class DockUploadPreviewWindow : Window
             return;
         }
 
-        var reference = new PlaylistItemRef("userVideo", video.Id);
+        var reference = new PlaylistItemRef(PlaylistItemRef.KindUserVideo, video.Id);
         _playlists.Open(DockPlaylistRows.Build(PlaylistLibrary.Shared.Playlists, reference));
     }
 
@@ -410,7 +410,7 @@ public sealed class DockUploadPreviewWindow : Window
         }
 
         // _video is non-null here because playlist is only looked up when the video exists.
-        var reference = new PlaylistItemRef("userVideo", video!.Id);
+        var reference = new PlaylistItemRef(PlaylistItemRef.KindUserVideo, video!.Id);
 
         // This toggles membership: an existing reference is removed, otherwise one is added.
         if (!playlist.Items.Remove(reference))
