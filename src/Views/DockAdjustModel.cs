@@ -37,7 +37,7 @@ public sealed class DockAdjustModel
     }
 
     // The window always opens on the unadjusted source.
-    public string LookId { get; private set; } = "original";
+    public string LookId { get; private set; } = Look.OriginalId;
     public double Strength { get; private set; } = 1.0;
     public double Speed { get; private set; } = 1.0;
 
@@ -63,7 +63,7 @@ public sealed class DockAdjustModel
         }
     }
 
-    public bool ShowsStrengthChip => !string.Equals(LookId, "original", StringComparison.Ordinal);
+    public bool ShowsStrengthChip => !string.Equals(LookId, Look.OriginalId, StringComparison.Ordinal);
 
     /// Original at 100% and 1.0x is indistinguishable from the unedited wallpaper;
     /// saving is refused rather than writing a copy that looks identical.

@@ -39,7 +39,7 @@ namespace DORDEDOR.Views
         /// Starts on the original look, which BuildSwatchGrid places alone in the first row and
         /// outlines as selected.
         /// </summary>
-        private string _lookId = "original";
+        private string _lookId = Look.OriginalId;
         private double _strength = 1.0;
         /// <summary>
         /// BGRA32 pixels of the hero image, decoded once and shared by every look's grade; null
