@@ -68,7 +68,7 @@ public sealed class DockEditPreviewWindow : Window
         });
         var frame = new Border
         {
-            Width = 880, Height = 495, CornerRadius = new CornerRadius(18), ClipToBounds = true,
+            Width = 880, Height = DockPreviewLayout.CardHeight, CornerRadius = new CornerRadius(18), ClipToBounds = true,
             BorderThickness = new Thickness(1), BorderBrush = Resource("BvcLineHiBrush", Color.FromArgb(0x2E, 0xFF, 0xFF, 0xFF)),
             Background = Resource("BvcBgPanelBrush", Color.FromArgb(0xBD, 0x0A, 0x0F, 0x14)), Child = content,
         };

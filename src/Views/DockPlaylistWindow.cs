@@ -70,7 +70,7 @@ namespace DORDEDOR.Views
             _card = new Border
             {
                 Width = 880,
-                Height = 495,
+                Height = DockPreviewLayout.CardHeight,
                 CornerRadius = new CornerRadius(18),
                 Background = Brushes.Transparent,
                 Effect = new DropShadowEffect { Color = Colors.Black, Opacity = 0.56, BlurRadius = 27, ShadowDepth = 9, Direction = 270, RenderingBias = RenderingBias.Performance },

@@ -178,7 +178,7 @@ public sealed class DockUploadPreviewWindow : Window
         var frame = new Border
         {
             Width = 880,
-            Height = 495,
+            Height = DockPreviewLayout.CardHeight,
             CornerRadius = new CornerRadius(18),
             ClipToBounds = true,
             BorderThickness = new Thickness(1),
