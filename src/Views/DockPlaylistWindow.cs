@@ -403,7 +403,7 @@ namespace DORDEDOR.Views
                 _controls.SetPlaying(active);
                 _controls.SetRotating(active
                     ? DockPlaylistItems.RotatingIndex(playlist.Items, PlaylistEngine.Shared.NowPlaying)
-                    : (int?)null);
+                    : null);
             });
         }
 

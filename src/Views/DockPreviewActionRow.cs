@@ -181,7 +181,7 @@ public sealed class DockPreviewActionRow : StackPanel
             Width = 220, Height = 44, CornerRadius = new CornerRadius(22),
             Background = style switch
             {
-                DockPreviewPrimaryStyle.BrandGradient => (Brush)HorizontalGradient(),
+                DockPreviewPrimaryStyle.BrandGradient => HorizontalGradient(),
                 DockPreviewPrimaryStyle.FullGradient => Resource<Brush>("IxnotroGradientFull") ?? HorizontalGradient(),
                 _ => ghostFill,
             },

@@ -214,7 +214,7 @@ public sealed class DockPreviewWindow : Window {
     _row.Render(plan, isFavourite: DockFavorites.Load().Contains(loop.Id), adjustOpen: false);
     // The row is re-rendered from engine events, sometimes mid-apply --
     // restore the progress label each time so it isn't blanked.
-    if ((string.Equals(_applyingLoopId, loop.Id, StringComparison.Ordinal)))
+    if (string.Equals(_applyingLoopId, loop.Id, StringComparison.Ordinal))
       _row.SetPrimaryLabel(DockApplyProgress.Label(_applyingFraction));
     _card.UpdateBadge(OnDesktopLabel(loop), ShowFreeBadge(loop));
     Canvas.SetLeft(_row, 80 + DockPreviewLayout.ActionRowLeft(_row.RowWidth));

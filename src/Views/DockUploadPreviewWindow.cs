@@ -60,14 +60,14 @@ public sealed class DockUploadPreviewWindow : Window
         // SourceInitialized.
         SourceInitialized += (_, _) =>
         {
-            IntPtr exStyle = GetWindowLong(
+            int exStyle = GetWindowLong(
                 new System.Windows.Interop.WindowInteropHelper(this).Handle, GWL_EXSTYLE);
             // WS_EX_NOACTIVATE keeps the app that had focus active while the buttons are clicked,
             // and WS_EX_TOOLWINDOW keeps the window out of Alt+Tab.
             SetWindowLong(
                 new System.Windows.Interop.WindowInteropHelper(this).Handle,
                 GWL_EXSTYLE,
-                (int)(exStyle | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW));
+                exStyle | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
         };
 
         // Position and size are fixed here from the work area at construction and are not
@@ -157,7 +157,7 @@ public sealed class DockUploadPreviewWindow : Window
         {
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
-            bitmap.UriSource = new Uri(path!);
+            bitmap.UriSource = new Uri(path);
             // OnLoad reads the whole file during EndInit, so the image file is not held open after
             // loading.
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
