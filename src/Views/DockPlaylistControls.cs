@@ -164,7 +164,7 @@ public sealed class DockPlaylistControls : Canvas
         // progress gap, the 3px bar and the caption (7 below it, about 15 tall) must stay inside
         // the 168px canvas height.
         const double actionTop = carouselTop + carouselHeight + 26; // 94
-        const double actionHeight = 44, action4Width = 169;
+        const double actionHeight = 44, playWidth = 169;
 
         Canvas.SetLeft(_panel, panelLeft); Canvas.SetTop(_panel, 0);
 
@@ -178,7 +178,7 @@ public sealed class DockPlaylistControls : Canvas
         // Delete row, centred in the canvas: two 44px circles then a 169px primary play chip. The delete confirm keeps
         // the same primary-chip width on its right side (beside a fixed-size KEEP chip) so the row does not jump on the two-step
         // destructive action.
-        double row = DockPreviewLayout.ActionRowWidth(2, action4Width);
+        double row = DockPreviewLayout.ActionRowWidth(2, playWidth);
         double buttonLeft = DockPreviewLayout.ActionRowLeft(row);
         Canvas.SetLeft(_delete, buttonLeft); Canvas.SetTop(_delete, actionTop);
         Canvas.SetLeft(_edit, buttonLeft + 52); Canvas.SetTop(_edit, actionTop);
