@@ -183,7 +183,7 @@ namespace DORDEDOR.Views
             _progressText = new TextBlock
             {
                 FontFamily = Resource<FontFamily>("BvcBodyFont") ?? new FontFamily("Segoe UI"),
-                FontSize = NameFieldGap,
+                FontSize = 12,
                 Foreground = Resource<Brush>("BvcMutedBrush") ?? Brushes.Gray,
                 VerticalAlignment = VerticalAlignment.Center,
                 Visibility = Visibility.Collapsed,
@@ -551,7 +551,7 @@ namespace DORDEDOR.Views
             {
                 Text = glyph,
                 FontFamily = new FontFamily("Segoe MDL2 Assets"),
-                FontSize = NameFieldGap,
+                FontSize = 12,
                 Foreground = Resource<Brush>("BvcMutedBrush") ?? Brushes.Gray,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 6, 0),
@@ -577,7 +577,7 @@ namespace DORDEDOR.Views
         {
             Text = text,
             FontFamily = Resource<FontFamily>("BvcBodyFont") ?? new FontFamily("Segoe UI"),
-            FontSize = NameFieldGap,
+            FontSize = 12,
             Foreground = Resource<Brush>("BvcTextBrush") ?? Brushes.White,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -605,7 +605,7 @@ namespace DORDEDOR.Views
         {
             Text = text,
             FontFamily = Resource<FontFamily>("BvcTitleFontSemiBold") ?? new FontFamily("Segoe UI"),
-            FontSize = NameFieldGap,
+            FontSize = 12,
             FontWeight = FontWeights.SemiBold,
             Foreground = ghost ? Resource<Brush>("BvcTextBrush") ?? Brushes.White : Brushes.White,
             HorizontalAlignment = HorizontalAlignment.Center,
