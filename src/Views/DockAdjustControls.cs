@@ -506,7 +506,7 @@ namespace DORDEDOR.Views
             // Minimum and Maximum are set before Value, so Value is coerced into the new chip's
             // range and not the range of the chip that was open before.
             _slider.Minimum = speed ? model.MinimumSpeed : 0;
-            _slider.Maximum = speed ? 1.5 : 1;
+            _slider.Maximum = speed ? DockAdjustModel.MaximumSpeed : 1;
             _slider.SmallChange = 0.01;
             _slider.LargeChange = 0.1;
             _slider.Value = speed ? model.Speed : model.Strength;
