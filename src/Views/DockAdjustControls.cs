@@ -86,9 +86,9 @@ namespace DORDEDOR.Views
             // The capsule.
             _stripPanel = new Border
             {
-                Width = 834,
-                Height = 82,
-                CornerRadius = new CornerRadius(14),
+                Width = DockAdjustLayout.PanelWidth,
+                Height = DockAdjustLayout.PanelHeight,
+                CornerRadius = new CornerRadius(DockAdjustLayout.PanelRadius),
                 Background = Resource<Brush>("BvcBgPanelBrush")
                              ?? new SolidColorBrush(Color.FromArgb(0xBD, 0x0A, 0x0F, 0x14)),
                 BorderThickness = new Thickness(1),
@@ -97,14 +97,14 @@ namespace DORDEDOR.Views
             };
 
             _speedChipLabel = ChipText("1.0×");
-            _speedChip = Chip(72, SpeedGlyph, _speedChipLabel);
+            _speedChip = Chip(DockAdjustLayout.SpeedChipWidth, SpeedGlyph, _speedChipLabel);
             _strengthChipLabel = ChipText("100%");
-            _strengthChip = Chip(72, StrengthGlyph, _strengthChipLabel);
+            _strengthChip = Chip(DockAdjustLayout.StrengthChipWidth, StrengthGlyph, _strengthChipLabel);
 
             // CANCEL is a ghost pill; SAVE wears the gradient.
-            _cancel = Pill(102, 37, "CANCEL", ghost: true);
+            _cancel = Pill(DockAdjustLayout.CancelWidth, DockAdjustLayout.ChipsRowHeight, "CANCEL", ghost: true);
             _saveLabel = PillText("SAVE", ghost: false);
-            _save = PillWithText(83, 37, _saveLabel);
+            _save = PillWithText(DockAdjustLayout.SaveWidth, DockAdjustLayout.ChipsRowHeight, _saveLabel);
 
             _sliderTitle = new TextBlock
             {
@@ -144,7 +144,7 @@ namespace DORDEDOR.Views
             _sliderRow = new Border
             {
                 Width = 880,
-                Height = 37,
+                Height = DockAdjustLayout.SliderRowHeight,
                 CornerRadius = new CornerRadius(18.5),
                 Background = Resource<Brush>("BvcBgPanelBrush")
                              ?? new SolidColorBrush(Color.FromArgb(0xBD, 0x0A, 0x0F, 0x14)),
@@ -202,8 +202,8 @@ namespace DORDEDOR.Views
             _namePanel = new Border
             {
                 Width = 880,
-                Height = 60,
-                CornerRadius = new CornerRadius(14),
+                Height = DockAdjustLayout.NameRowHeight,
+                CornerRadius = new CornerRadius(DockAdjustLayout.NameRowRadius),
                 Background = Resource<Brush>("BvcBgPopoverSoftBrush")
                              ?? new SolidColorBrush(Color.FromArgb(0xC7, 0x0A, 0x0F, 0x14)),
                 BorderThickness = new Thickness(1),
@@ -211,8 +211,8 @@ namespace DORDEDOR.Views
                               ?? new SolidColorBrush(Color.FromArgb(0x1A, 0xFF, 0xFF, 0xFF)),
                 Visibility = Visibility.Collapsed,
             };
-            _nameCancel = Pill(103, 44, "CANCEL", ghost: true);
-            _nameSave = PillWithText(83, 44, PillText("SAVE", ghost: false));
+            _nameCancel = Pill(DockAdjustLayout.NameCancelWidth, DockAdjustLayout.NameButtonHeight, "CANCEL", ghost: true);
+            _nameSave = PillWithText(DockAdjustLayout.NameSaveWidth, DockAdjustLayout.NameButtonHeight, PillText("SAVE", ghost: false));
 
             // Z order: controls over the strip, name controls over the bar.
             Children.Add(_stripPanel);
@@ -373,8 +373,8 @@ namespace DORDEDOR.Views
             Canvas.SetLeft(_stripPanel, left);
             Canvas.SetTop(_stripPanel, 0);
             // The strip is inset 19 pt inside the capsule and 14 pt from its top.
-            Canvas.SetLeft(_strip, left + 19);
-            Canvas.SetTop(_strip, 14);
+            Canvas.SetLeft(_strip, left + DockAdjustLayout.PanelPaddingH);
+            Canvas.SetTop(_strip, DockAdjustLayout.PanelPaddingV);
             Canvas.SetLeft(_leading, 0);
             Canvas.SetTop(_leading, 14);
             // 862 plus the affordance's width lines up with the 880 pt right edge. This assumes an
@@ -385,23 +385,23 @@ namespace DORDEDOR.Views
             double row = 96;
             Canvas.SetLeft(_speedChip, 0);
             Canvas.SetTop(_speedChip, row);
-            Canvas.SetLeft(_strengthChip, 84);
+            Canvas.SetLeft(_strengthChip, DockAdjustLayout.StrengthChipLeft);
             Canvas.SetTop(_strengthChip, row);
             Canvas.SetLeft(_cancel, 683);
             Canvas.SetTop(_cancel, row);
-            Canvas.SetLeft(_save, 797);
+            Canvas.SetLeft(_save, DockAdjustLayout.SaveLeft);
             Canvas.SetTop(_save, row);
 
             Canvas.SetLeft(_sliderRow, 0);
             // The slider row sits 10 pt below the 37 pt chip row: 96 + 37 + 10 = 143.
-            Canvas.SetTop(_sliderRow, row + 37 + 10);
+            Canvas.SetTop(_sliderRow, row + DockAdjustLayout.ChipsRowHeight + DockAdjustLayout.SliderRowGap);
         }
 
         private void PlaceNaming(DockAdjustModel model)
         {
             Canvas.SetLeft(_namePanel, 0);
             Canvas.SetTop(_namePanel, 0);
-            double barY = 8;
+            double barY = DockAdjustLayout.NameButtonInset;
             Canvas.SetLeft(_nameCancel, DockAdjustLayout.NameCancelLeft);
             Canvas.SetTop(_nameCancel, barY);
             Canvas.SetLeft(_nameSave, DockAdjustLayout.NameSaveLeft);
@@ -412,27 +412,27 @@ namespace DORDEDOR.Views
             // The label is measured before its first layout pass, so DesiredSize is valid here.
             // The width is rounded up so the field never starts over the label's last pixel.
             double labelWidth = Math.Ceiling(_nameLabel.DesiredSize.Width);
-            Canvas.SetLeft(_nameLabel, 21);
+            Canvas.SetLeft(_nameLabel, DockAdjustLayout.NameLabelInset);
             // The label and field are centred vertically in the 60 pt name bar.
-            Canvas.SetTop(_nameLabel, (60 - _nameLabel.DesiredSize.Height) / 2.0);
+            Canvas.SetTop(_nameLabel, (DockAdjustLayout.NameRowHeight - _nameLabel.DesiredSize.Height) / 2.0);
 
             // Example: a 30 pt label gives fieldLeft = 21 + 30 + 12 = 63. The field then ends 12
             // pt before the bar's CANCEL.
-            double fieldLeft = 21 + labelWidth + NameFieldGap;
+            double fieldLeft = DockAdjustLayout.NameLabelInset + labelWidth + NameFieldGap;
             double fieldRight = DockAdjustLayout.NameCancelLeft - NameFieldGap;
             // The width is clamped at 0 so a very wide label can never give the field a negative
             // width.
             _nameField.Width = Math.Max(0, fieldRight - fieldLeft);
             Canvas.SetLeft(_nameField, fieldLeft);
-            Canvas.SetTop(_nameField, (60 - _nameField.Height) / 2.0);
+            Canvas.SetTop(_nameField, (DockAdjustLayout.NameRowHeight - _nameField.Height) / 2.0);
 
             // The progress text and bar have no label to make room for, so they take the whole
             // width from the left inset to CANCEL.
-            _progressText.Width = Math.Max(0, fieldRight - 21);
-            Canvas.SetLeft(_progressText, 21);
+            _progressText.Width = Math.Max(0, fieldRight - DockAdjustLayout.NameLabelInset);
+            Canvas.SetLeft(_progressText, DockAdjustLayout.NameLabelInset);
             Canvas.SetTop(_progressText, model.Phase == DockAdjustPhase.Rendering ? 14 : 42);
             _progressBar.Width = _progressText.Width;
-            Canvas.SetLeft(_progressBar, 21);
+            Canvas.SetLeft(_progressBar, DockAdjustLayout.NameLabelInset);
             Canvas.SetTop(_progressBar, 38);
 
             // The bar's CANCEL is dimmed during Rendering but still shown.
@@ -561,7 +561,7 @@ namespace DORDEDOR.Views
             return new Border
             {
                 Width = width,
-                Height = 37,
+                Height = DockAdjustLayout.ChipsRowHeight,
                 CornerRadius = new CornerRadius(18.5),
                 Background = Resource<Brush>("BvcBgPanelBrush")
                              ?? new SolidColorBrush(Color.FromArgb(0xBD, 0x0A, 0x0F, 0x14)),
