@@ -159,9 +159,7 @@ public sealed class DockPreviewActionRow : StackPanel
             Cursor = Cursors.Hand,
             Child = text,
         };
-        // Copied into a local so the handler reports this button's kind.
-        var kind = circle;
-        circleButton.MouseLeftButtonUp += (_, e) => { e.Handled = true; CirclePicked?.Invoke(kind); };
+        circleButton.MouseLeftButtonUp += (_, e) => { e.Handled = true; CirclePicked?.Invoke(circle); };
         return circleButton;
     }
 
