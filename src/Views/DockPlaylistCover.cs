@@ -3,7 +3,7 @@ using DORDEDOR.Models;
 namespace DORDEDOR.Views;
 
 /// <summary>The landing tile cover stack: distinct playlist items in the order given, capped at the requested depth
-/// (<see cref="StackDepth"/> by default use).</summary>
+/// (<see cref="StackDepth"/> in the dock).</summary>
 public static class DockPlaylistCover
 {
     public const int StackDepth = 3;

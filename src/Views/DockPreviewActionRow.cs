@@ -133,7 +133,7 @@ public sealed class DockPreviewActionRow : StackPanel
     }
 
     // =================================================================================
-    // Construction — the agreed styles.
+    // Construction.
     // =================================================================================
 
     private Border BuildCircle(DockPreviewCircle circle)
