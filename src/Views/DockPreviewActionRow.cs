@@ -133,7 +133,7 @@ public sealed class DockPreviewActionRow : StackPanel
     }
 
     // =================================================================================
-    // Construction — the agreed styles.
+    // Construction.
     // =================================================================================
 
     private Border BuildCircle(DockPreviewCircle circle)
@@ -159,9 +159,7 @@ public sealed class DockPreviewActionRow : StackPanel
             Cursor = Cursors.Hand,
             Child = text,
         };
-        // Copied into a local so the handler reports this button's kind.
-        var kind = circle;
-        circleButton.MouseLeftButtonUp += (_, e) => { e.Handled = true; CirclePicked?.Invoke(kind); };
+        circleButton.MouseLeftButtonUp += (_, e) => { e.Handled = true; CirclePicked?.Invoke(circle); };
         return circleButton;
     }
 
@@ -181,7 +179,7 @@ public sealed class DockPreviewActionRow : StackPanel
             Width = 220, Height = 44, CornerRadius = new CornerRadius(22),
             Background = style switch
             {
-                DockPreviewPrimaryStyle.BrandGradient => (Brush)HorizontalGradient(),
+                DockPreviewPrimaryStyle.BrandGradient => HorizontalGradient(),
                 DockPreviewPrimaryStyle.FullGradient => Resource<Brush>("IxnotroGradientFull") ?? HorizontalGradient(),
                 _ => ghostFill,
             },
