@@ -96,10 +96,9 @@ public sealed class DockBrowseWindow : Window
     {
         Border sheet = new()
         {
-            Width = 880d,
-            Height = 495d,
+            Width = DockBrowseLayout.FrameWidth,
+            Height = DockBrowseLayout.FrameHeight,
             VerticalAlignment = VerticalAlignment.Top,
-            // React v4.30/v4.67: the REAL 18px React radius + popover glass + shadow
             CornerRadius = new CornerRadius(18d),
             Background = Resource("BvcBgPopoverBrush", Color.FromArgb(0xF0, 0x0A, 0x0F, 0x14)),
             BorderThickness = new Thickness(1),
@@ -113,7 +112,7 @@ public sealed class DockBrowseWindow : Window
                 Children =
                 {
                     BuildCard(),
-                    // React v4.59-4.39: close sits on the SHEET's corner (top 11px), not 28 in from the content.
+                    // Close sits on the sheet's corner (top 11px), not 28 in from the content.
                     BuildCloseButton(),
                 },
             },
@@ -132,7 +131,7 @@ public sealed class DockBrowseWindow : Window
     /// </summary>
     private UIElement BuildCard()
     {
-        Grid card = new() { Margin = new Thickness(28) };
+        Grid card = new() { Margin = new Thickness(DockBrowseLayout.Padding) };
         card.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         card.RowDefinitions.Add(new RowDefinition());
         card.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -142,7 +141,7 @@ public sealed class DockBrowseWindow : Window
         Grid columns = new() { Margin = new Thickness(0, 22, 0, 0) };
         columns.ColumnDefinitions.Add(new ColumnDefinition());
         // Middle 28px column holds the divider; the two list columns share the rest equally.
-        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28) });
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(DockBrowseLayout.ColumnGap) });
         columns.ColumnDefinitions.Add(new ColumnDefinition());
         columns.Children.Add(Column("Library", _library, 0));
         columns.Children.Add(Divider());
@@ -373,15 +372,14 @@ public sealed class DockBrowseWindow : Window
         inside.Children.Add(_placeholder);
         Grid.SetColumn(_search, 1);
         inside.Children.Add(_search);
-        Border field = new()
+        return new Border
         {
-            Height = 36, Margin = new Thickness(0, 0, DockBrowseLayout.SearchRightInset, 0),
+            Height = DockBrowseLayout.SearchHeight, Margin = new Thickness(0, 0, DockBrowseLayout.SearchRightInset, 0),
             CornerRadius = new CornerRadius(18), Padding = new Thickness(16, 0, 16, 0),
             Background = Resource("BvcBgPanelBrush", Color.FromArgb(0xBD, 0x0A, 0x0F, 0x14)),
             BorderThickness = new Thickness(1), BorderBrush = Resource("BvcLineBrush", Color.FromArgb(0x1A, 0xFF, 0xFF, 0xFF)),
             Child = inside,
         };
-        return field;
     }
 
     private TextBlock Link(string text, Action onClick)
