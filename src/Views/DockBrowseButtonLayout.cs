@@ -14,7 +14,7 @@ namespace DORDEDOR.Views
         public const double LabelTracking = 2;
         public const double MaxLabelFontSize = 15;
         /// <summary>
-        /// Presumably the label size is stepped by LabelFontStep between these bounds to fit
+        /// The label size steps down by LabelFontStep between these bounds until it fits
         /// LabelWidth.
         /// </summary>
         public const double MinLabelFontSize = 9;

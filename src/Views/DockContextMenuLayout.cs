@@ -4,8 +4,7 @@ using System.Windows.Controls;
 
 namespace DORDEDOR.Views;
 
-// React: the CONTEXT menu (BvcWindow.contextMenu) is a 310px side-by-side
-// sheet — Library | divider | Collections.
+// The context menu is a 310px side-by-side sheet — Library | divider | Collections.
 public static class DockContextMenuLayout
 {
     public const double FrameWidth = 310.0;

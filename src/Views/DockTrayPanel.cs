@@ -123,7 +123,7 @@ public sealed class DockTrayPanel : Window
 
     /// <summary>True when a deactivation-close happened so recently that
     /// <paramref name="nowTicks"/> is still inside the dismissing click's own
-    /// delivery window. Extracted so the rule is testable without a
+    /// delivery window. Static so the rule is testable without a
     /// live panel.</summary>
     public static bool ReopensOwnDismissingClick(long lastDeactivatedCloseTicks, long nowTicks)
     {
