@@ -37,7 +37,7 @@ namespace DORDEDOR.Views
         /// </summary>
         public const double FullBlurFraction = 0.6;
         /// <summary>
-        /// Only LayerExtents is declared here; Apply takes its extent fraction as a parameter.
+        /// The band's extent fractions; the dock passes one to Apply.
         /// </summary>
         public static readonly double[] LayerExtents = { 1.0 };
 
@@ -192,13 +192,13 @@ namespace DORDEDOR.Views
             AddSegment(0f, (float)FullBlurFraction, 1f);
 
             // Falloff over the remaining 40% of the band; each strip is
-            // adjustedBandLength/48 long.
-            float adjustedBandLength = 1f - (float)FullBlurFraction;
+            // featherLength/48 long.
+            float featherLength = 1f - (float)FullBlurFraction;
             // Example: strip 0 begins at 0.6 and is 0.4/48 ≈ 0.00833 long with opacity 1 - 0.5/48
             // ≈ 0.990; strip 47 ends at 1.0 with opacity ≈ 0.010.
             for (int i = 0; i < FeatherStrips; i++)
-                AddSegment((float)FullBlurFraction + i * adjustedBandLength / FeatherStrips,
-                    adjustedBandLength / FeatherStrips, StripOpacity(i));
+                AddSegment((float)FullBlurFraction + i * featherLength / FeatherStrips,
+                    featherLength / FeatherStrips, StripOpacity(i));
         }
 
         private void AddSegment(float from, float length, float opacity)
