@@ -26,7 +26,7 @@ public static class DockStripFrameBuilder
         var extent = DockStripLayout.SlotExtent(vertical);
         // A null pointer means no hover, and the pointer position then plays no part in
         // magnification.
-        var scrolling = pointerAlongAxis.HasValue;
+        var hovering = pointerAlongAxis.HasValue;
         // The pointer is viewport-relative; adding the scroll offset puts it in content
         // coordinates to match slot centres.
         var pointer = (pointerAlongAxis ?? 0) + scrollOffset;
@@ -35,8 +35,8 @@ public static class DockStripFrameBuilder
             // Distance is measured to the rest slot centre, so magnified neighbours don't shift
             // what the pointer measures against.
             var centreDistance = Math.Abs(pointer - DockStripLayout.SlotCentre(i, vertical));
-            int? stepsFromSelected = selectedIndex is { } s ? i - s : (int?)null;
-            var width = DockTileMagnification.Width(scrolling, centreDistance, stepsFromSelected);
+            int? stepsFromSelected = selectedIndex is { } s ? i - s : null;
+            var width = DockTileMagnification.Width(hovering, centreDistance, stepsFromSelected);
             var height = DockStripLayout.HeightForWidth(width);
             // Along-axis the tile stays centred in its slot.
             var along = DockStripLayout.SlotOffset(i, vertical) - scrollOffset + (extent - (vertical ? height : width)) / 2;
