@@ -387,7 +387,7 @@ namespace DORDEDOR.Views
             Canvas.SetTop(_speedChip, row);
             Canvas.SetLeft(_strengthChip, DockAdjustLayout.StrengthChipLeft);
             Canvas.SetTop(_strengthChip, row);
-            Canvas.SetLeft(_cancel, 683);
+            Canvas.SetLeft(_cancel, DockAdjustLayout.CancelLeft);
             Canvas.SetTop(_cancel, row);
             Canvas.SetLeft(_save, DockAdjustLayout.SaveLeft);
             Canvas.SetTop(_save, row);

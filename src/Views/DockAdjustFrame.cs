@@ -362,7 +362,7 @@ public sealed class DockAdjustFrame
             var path = Path.Combine(Path.GetTempPath(), $"dordedor-adjust-{Guid.NewGuid():N}.cube");
             // Every bake gets a unique temp name, so a live swap never overwrites a file mpv may
             // still hold open.
-            File.WriteAllText(path, LookEngine.ToCubeFile(Look.Resolve(lookId), strength, size: 48));
+            File.WriteAllText(path, LookEngine.ToCubeFile(Look.Resolve(lookId), strength, size: LookEngine.CubeSize));
             return path;
         }
         catch (Exception ex)

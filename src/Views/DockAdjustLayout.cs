@@ -46,7 +46,7 @@ public static class DockAdjustLayout
     public const double StrengthChipLeft = SpeedChipWidth + ChipGap;
     public const double SaveLeft = 797;
     /// <summary>
-    /// These give 685 for Cancel, so its right edge sits 12 short of Save at 797.
+    /// These give 683 for Cancel, so its right edge sits 12 short of Save at 797.
     /// </summary>
     public const double CancelLeft = SaveLeft - CancelSaveGap - CancelWidth;
 

@@ -170,7 +170,7 @@ namespace DORDEDOR.Views
                     // its LUT file with the one starting.
                     _previewLutPath = Path.Combine(Path.GetTempPath(), $"dordedor-preview-{Guid.NewGuid():N}.cube");
                     // Cube size 48 for the preview grade.
-                    File.WriteAllText(_previewLutPath, LookEngine.ToCubeFile(Look.Resolve(_lookId), _strength, 48));
+                    File.WriteAllText(_previewLutPath, LookEngine.ToCubeFile(Look.Resolve(_lookId), _strength, LookEngine.CubeSize));
                     var escaped = LookRenderer.EscapeFilterPath(_previewLutPath);
                     args.Add($"\"--vf=lavfi=[lut3d=file={escaped}:interp=tetrahedral]\"");
                 }
